@@ -16,9 +16,9 @@ internal sealed class ClientConnection
     private Socket clientSocket;
     public Int32 Id;
     public Stream ClientStream;
-    public m Handler;
+    public ServerSink Handler;
 
-    public ClientConnection(Socket socket, m handler)
+    public ClientConnection(Socket socket, ServerSink handler)
     {
         Id = nextId;
         nextId++;
@@ -33,7 +33,7 @@ internal sealed class ClientConnection
 
     public void Dispatch()
     {
-        am.me(this);
+        ResponseWriter.me(this);
     }
 
     public IPAddress GetRemoteAddress()

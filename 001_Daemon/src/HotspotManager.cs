@@ -48,7 +48,7 @@ internal sealed partial class HotspotManager
 		{
 		    s = settings.currentAPGuid;
 		}
-		else if(settings.currentAPMode.mode==SharingType.HOSTEDNETWORK)
+		else if(settings.currentAPMode.mode==SharingType.AP)
 		{
 		   // In hosted network mode the device comes from the hosted network itself rather than
 		   // from the saved settings, so the saved GUID is ignored here.
@@ -185,7 +185,7 @@ internal sealed partial class HotspotManager
 		    var holder = new SettingsHolder();
 		    holder.Settings = IxledorNOWService.GetSettings();
 		    var settings = holder.Settings;
-            if(settings.currentAPMode.mode==SharingType.HOSTEDNETWORK || settings.currentAPMode.mode==SharingType.ADHOC)
+            if(settings.currentAPMode.mode==SharingType.AP || settings.currentAPMode.mode==SharingType.ADHOC)
 		    {
 		        // An SSID is required only for the two wireless modes; the password check below
 		        // applies to all modes, ETHER included.
@@ -239,7 +239,7 @@ internal sealed partial class HotspotManager
 					    // The format arguments are SSID, password, profile name and the two fixed
 					    // fragments, in that order; an encryption value not handled below leaves
 					    // the XML empty.
-					    if(settings.currentAPMode.enc == EncryptionMethod.PSK2)
+					    if(settings.currentAPMode.enc == EncryptionMethod.WPA2)
 					    {
 						    profileXml = string.Format(StringLookup.tg(-1355928789),
 							    settings.ssid,settings.password,profileName,profilePart1, profilePart2);
@@ -317,7 +317,7 @@ internal sealed partial class HotspotManager
 			    return false;
 		    }
 		    // start sharing using a HOSTEDNETWORK
-            if(settings.currentAPMode.mode==SharingType.HOSTEDNETWORK)
+            if(settings.currentAPMode.mode==SharingType.AP)
             {		    
 			    var attempt = new StartAttempt();
 			    attempt.Context = holder;
@@ -557,18 +557,18 @@ internal sealed partial class HotspotManager
 
                 return true;
             }
-            else if(settings.currentAPMode.mode==SharingType.HOSTEDNETWORK)
+            else if(settings.currentAPMode.mode==SharingType.AP)
             {
 		        // Check if hosted network is still running using WlanHostedNetworkQueryStatus call
 		        Wlan.WlanHostedNetworkStatusHeader status = HostedNetworkControl.QueryHostedNetworkStatus();// command status
 		        // An inactive hosted network counts as already stopped and is reported as success.
-		        if(status.HostedNetworkState == Wlan.WlanHostedNetworkState.Active)
+		        if(status.HostedNetworkState == Wlan.WlanHostedNetworkState.wlan_hosted_network_active)
 		        {
 			        Wlan.WlanHostedNetworkReason reason;
 			        HostedNetworkControl.ForceStopHostedNetwork(out reason);
 
                     Logger.Debug(StringLookup.tg(-1355928543)+reason+StringLookup.tg(-1355916437)+HostedNetworkControl.GetReasonText(reason));
-			        if(reason != Wlan.WlanHostedNetworkReason.Success){
+			        if(reason != Wlan.WlanHostedNetworkReason.wlan_hosted_network_reason_success){
 			            LastError.SetErrorCode(3472887815u);
 		                    LastError.SetErrorText(HostedNetworkControl.GetReasonText(reason));
 			            return false;
@@ -596,7 +596,7 @@ internal sealed partial class HotspotManager
 			    // last-resort cleanup.
 			    HostedNetworkControl.ForceStopHostedNetwork(out reason);
 			    Logger.Debug(StringLookup.tg(-1355928543)+reason+StringLookup.tg(-1355916437)+HostedNetworkControl.GetReasonText(reason));
-			    if(reason != Wlan.WlanHostedNetworkReason.Success){
+			    if(reason != Wlan.WlanHostedNetworkReason.wlan_hosted_network_reason_success){
 			        LastError.SetErrorCode(3472887815u);
 		                LastError.SetErrorText(HostedNetworkControl.GetReasonText(reason));
 			        return false;

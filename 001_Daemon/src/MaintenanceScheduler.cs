@@ -247,7 +247,7 @@ internal sealed partial class MaintenanceScheduler
                                 HotspotSettings settings = IxledorNOWService.GetSettings();
                                 //if AP is configured to run and it is NDIS6 and status is STOPPED
                                 if (settings.ConfiguredToRun && settings.currentAPMode.mode == SharingType.ADHOC &&
-                                    IxledorNOWService.GetSharingStatus() == SharingStatus.Stopped)
+                                    IxledorNOWService.GetSharingStatus() == SharingStatus.Disabled)
                                 {
                                     IxledorNOWService.RetryStart(false);
                                 }
@@ -290,7 +290,7 @@ internal sealed partial class MaintenanceScheduler
                                                 wlanInterface.BssType = NativeWifi.Wlan.Dot11BssType.Any;
                                             }
                                             else if (driverSettings.ConfiguredToRun && driverSettings.currentAPMode.mode == SharingType.ADHOC &&
-                                                IxledorNOWService.GetSharingStatus() == SharingStatus.Stopped)
+                                                IxledorNOWService.GetSharingStatus() == SharingStatus.Disabled)
                                             {
                                                 // Attempt to restart
                                                 IxledorNOWService.RetryStart(false);
@@ -341,7 +341,7 @@ internal sealed partial class MaintenanceScheduler
                             try
                             {
                                 HotspotSettings settings = IxledorNOWService.GetSettings();
-                                if (settings.ConfiguredToRun && settings.currentAPMode.mode == SharingType.ETHER && IxledorNOWService.GetSharingStatus() == SharingStatus.Stopped)
+                                if (settings.ConfiguredToRun && settings.currentAPMode.mode == SharingType.ETHER && IxledorNOWService.GetSharingStatus() == SharingStatus.Disabled)
                                 {
                                     IxledorNOWService.RetryStart(false);
                                 }

@@ -1,3 +1,4 @@
+using IpChooser = Ixledor.Daemon.IpChooser;
 using System;
 using System.IO;
 using System.Management;
@@ -16,7 +17,7 @@ internal sealed class PluginDispatcher
     /// </summary>
     /// <param name="source"></param>
     /// <returns></returns>
-    private static PluggableAdapter copyData(InterfaceData source)
+    internal static PluggableAdapter copyData(InterfaceData source)
     {
         // iface may be null when no interface matches the internet GUID, and the field reads below
         // would then throw. Every caller reaches this inside a try block.
@@ -25,7 +26,7 @@ internal sealed class PluginDispatcher
         result.GUID = source.Guid;
         result.Ip = source.Ip;
         result.Mac = source.Mac;
-        result.Medium = (int)source.Type;
+        result.Medium = (System.Net.NetworkInformation.NetworkInterfaceType)source.Type;
         result.hasInternet = source.hasInternet;
         result.Speed = (int)source.Speed;
 

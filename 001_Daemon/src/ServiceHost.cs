@@ -406,7 +406,7 @@ internal sealed class ServiceHost : ServiceBase
         try
         {
             // A non-zero result aborts the launch before the service is constructed.
-            int result = NativeMethods.dj(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.AccessFlags.None, NativeMethods.OpenMode.OpenExisting,
+            int result = NativeMethods.CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.AccessFlags.None, NativeMethods.OpenMode.OpenExisting,
                 IntPtr.Zero, NativeMethods.FileFlags.None, IntPtr.Zero);
             if (result != 0)
             {

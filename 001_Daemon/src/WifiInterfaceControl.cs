@@ -1,6 +1,6 @@
 using NativeWifi;
 using System;
-using Ixledor.NAT.Interfaces;
+using static Ixledor.NAT.Interfaces;
 using log4net;
 
 /// <summary>
@@ -27,23 +27,23 @@ sealed class WifiInterfaceControl
                     if (HardwareOn == false)
                     {
                         //There's nothing you can do if the adapter is hardware disabled
-                        return InterfaceState.HARDWARE_DISABLED;
+                        return InterfaceState.HardwareRadioOff;
                     }
 
                     if (SoftwareOn == false)
                     {
                         //but this technically can be changed
-                        return InterfaceState.SOFTWARE_DISABLED;
+                        return InterfaceState.SoftwareRadioOff;
                     }
 
-                    return InterfaceState.IDLE;
+                    return InterfaceState.Disconnected;
                 }
             }
         }
         catch (Exception ex)
         {
             Log.Error("Wlan API Exception", ex);
-            return InterfaceState.NOT_FOUND;
+            return InterfaceState.NotPresent;
         }
         finally
         {
@@ -57,7 +57,7 @@ sealed class WifiInterfaceControl
                 client = null;
             }
         }
-        return InterfaceState.HARDWARE_DISABLED;
+        return InterfaceState.HardwareRadioOff;
     }
 
     internal static bool SetRadioState(string guid, bool state)
@@ -93,11 +93,11 @@ sealed class WifiInterfaceControl
 
         if (state)
         {
-            return GetInterfaceState(guid) == InterfaceState.IDLE;
+            return GetInterfaceState(guid) == InterfaceState.Disconnected;
         }
         else
         {
-            return GetInterfaceState(guid) != InterfaceState.IDLE;
+            return GetInterfaceState(guid) != InterfaceState.Disconnected;
         }
 
     }

@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Xml.Serialization;
 using Ixledor.NAT;
 using Ixledor.NAT.Dispatch.Stats;
-using Ixledor.NAT.DispatchControl;
+using static Ixledor.NAT.DispatchControl;
 using Ixledor.Plugin;
 
 namespace Ixledor.Dispatch

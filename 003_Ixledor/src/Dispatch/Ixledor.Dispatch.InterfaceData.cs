@@ -2,8 +2,8 @@ using System;
 using System.Reflection;
 using System.Xml.Serialization;
 using Ixledor.NAT;
-using Ixledor.NAT.DispatchControl;
-using Ixledor.NAT.Interfaces;
+using static Ixledor.NAT.DispatchControl;
+using static Ixledor.NAT.Interfaces;
 using Ixledor.Plugin;
 using Ixledor.Plugin.Comms;
 

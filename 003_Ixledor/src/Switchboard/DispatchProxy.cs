@@ -15,7 +15,7 @@ namespace Ixledor.Switchboard
         {
             try
             {
-                IDispatchCallsProxy p = Ixledor.Plugin.Comms.Proxy.GetProxyFor<IDispatchCallsProxy>("dispatch");
+                IDispatchCallsProxy p = Ixledor.Switchboard.Proxy.GetProxyFor<IDispatchCallsProxy>("dispatch");
                 // Any failure, such as no proxy or no service listening, is swallowed and treated
                 // as not active.
                 if (p.IsDispatchingClient() || p.IsDispatchingLocal())

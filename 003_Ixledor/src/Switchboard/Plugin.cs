@@ -321,15 +321,13 @@ namespace Ixledor.Switchboard
         }
 
         /// <summary>
-        /// GetRole is called outside the try, so a failure there escapes to the caller instead of
-        /// returning false.
+        /// Any failure, GetRole included, returns false with lastError set.
         /// </summary>
         private Boolean SetRole()
         {
-            String currentRole = this.proxy.GetRole();
-
             try
             {
+                String currentRole = this.proxy.GetRole();
                 // The result code of SetRole is only logged. Any call that does not throw counts
                 // as success.
                 if (currentRole != this.role)

@@ -7,7 +7,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
 using NativeWifi;
-using NativeWifi.Wlan;
+using static NativeWifi.Wlan;
 using System.Text;
 using System.IO;
 using System.Security.Principal;
@@ -22,7 +22,7 @@ using Ixledor.Library.Threading;
 using Ixledor.Library;
 
 using Ixledor.NAT;
-using Ixledor.NAT.Interfaces;
+using static Ixledor.NAT.Interfaces;
 
 using Ixledor.DriverDbClient;
 
@@ -212,7 +212,7 @@ namespace Ixledor.Daemon {
                 }
                 bool hostedNetworkRunning = false;
                 // IP checking applies only to a running hosted network (ICS).
-                if (getIxledorStatus() == SharingStatus.Enabled && GetSettings().currentAPMode.mode == SharingType.ICS)
+                if (getIxledorStatus() == SharingStatus.Enabled && GetSettings().currentAPMode.mode == SharingType.AP)
                 {
                     hostedNetworkRunning = true;
                 }
@@ -439,11 +439,11 @@ namespace Ixledor.Daemon {
                     }
                     return SharingStatus.Disabled;
                 }
-                if (GetSettings().currentAPMode.mode == SharingType.ICS)
+                if (GetSettings().currentAPMode.mode == SharingType.AP)
                 {
                     WlanHostedNetworkStatusHeader status = HostedNetworkControl.QueryHostedNetworkStatus();
                     WlanHostedNetworkState state = status.HostedNetworkState;
-                    if (state.Equals(WlanHostedNetworkState.Idle))
+                    if (state.Equals(WlanHostedNetworkState.wlan_hosted_network_idle))
                     {
                         if (getIxledorStatus() != SharingStatus.Disabled)
                         {
@@ -451,7 +451,7 @@ namespace Ixledor.Daemon {
                         }
                         return SharingStatus.Disabled;
                     }
-                    if (state.Equals(WlanHostedNetworkState.Active))
+                    if (state.Equals(WlanHostedNetworkState.wlan_hosted_network_active))
                     {
                         // IPDeviceID is the hosted network's virtual adapter, and that adapter is
                         // set to the Private category.
@@ -588,7 +588,7 @@ namespace Ixledor.Daemon {
             }
 
             // associate from the userspace
-            if (ixledorState.data.currentAPMode.mode == SharingType.ICS)
+            if (ixledorState.data.currentAPMode.mode == SharingType.AP)
             {
                 // Hosted network clients come from the peer list. The ADHOC and ETHER modes read
                 // the ARP table instead.
@@ -1449,7 +1449,7 @@ namespace Ixledor.Daemon {
 
                 // Start statistics are reported only for the hosted network (ICS) mode. ADHOC
                 // sends a single event that says whether any interface also supports ICS.
-                if (ixledorState.data.currentAPMode.mode == SharingType.ICS)
+                if (ixledorState.data.currentAPMode.mode == SharingType.AP)
                 {
                     DateTime timeApStartAttempted           = DateTime.Now;
                     ++apStartAttemptsSinceStartup;
@@ -1478,7 +1478,7 @@ namespace Ixledor.Daemon {
                     {
                         foreach (SharingMode j in i.SupportedModes)
                         {
-                            if (j.mode == SharingType.ICS)
+                            if (j.mode == SharingType.AP)
                             {
                                 isWifiDriverUsingNew_stack = true;
                             }
@@ -1524,7 +1524,7 @@ namespace Ixledor.Daemon {
                 // Applies only when GetState last found exactly one wireless interface.
                 if (just_one_wifi)
                 {
-                    if (q.Type == InterfaceType.WIRELESS)
+                    if (q.Type == InterfaceType.Wifi)
                     {
                         // This changes the shared provider object itself, not a copy.
                         q.Name = WIFI;
@@ -1671,7 +1671,7 @@ namespace Ixledor.Daemon {
                 foreach (InterfaceData i in ixledorState.interfaceList)
                 {
                     ++currentIndex;
-                    if (i.Type == InterfaceType.WIRELESS)
+                    if (i.Type == InterfaceType.Wifi)
                     {
                         wifiIndex = currentIndex;
                         ++networks;
@@ -1805,7 +1805,7 @@ namespace Ixledor.Daemon {
 
             // An adapter still joined to an ad-hoc (Independent) network is disconnected before
             // the hosted network is started on it.
-            if (settingsContext.Settings.currentAPMode.mode == SharingType.ICS)
+            if (settingsContext.Settings.currentAPMode.mode == SharingType.AP)
             {
                 WlanClient client = null;
                 try
@@ -1849,7 +1849,7 @@ namespace Ixledor.Daemon {
                 }
             }
 
-            if (settingsContext.Settings.currentAPMode.mode == SharingType.ICS || settingsContext.Settings.currentAPMode.mode == SharingType.ADHOC)
+            if (settingsContext.Settings.currentAPMode.mode == SharingType.AP || settingsContext.Settings.currentAPMode.mode == SharingType.ADHOC)
             {
                 log.Debug("Checking the wireless interface state");
                 InterfaceState state = WifiInterfaceControl.GetInterfaceState(settingsContext.Settings.currentAPGuid);
@@ -1889,7 +1889,7 @@ namespace Ixledor.Daemon {
                 return false;
             }
 
-            if (settingsContext.Settings.currentAPMode.mode == SharingType.ICS)
+            if (settingsContext.Settings.currentAPMode.mode == SharingType.AP)
             {
                 try
                 {

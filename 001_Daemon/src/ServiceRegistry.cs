@@ -1,0 +1,14 @@
+/// <summary>
+/// Where the plug-in host registers the factory other parts of the service reach it through.
+/// </summary>
+internal static class ServiceRegistry
+{
+    internal delegate PluginHost InstanceProvider();
+
+    internal static InstanceProvider PluginHostProvider;
+
+    internal static void nv(InstanceProvider provider)
+    {
+        PluginHostProvider = provider;
+    }
+}
