@@ -33,7 +33,7 @@ namespace Vendors
                 foreach (string line in File.ReadLines(OuiPath))
                 {
                     int hex = line.IndexOf("(hex)", StringComparison.Ordinal);
-                    if (hex == 8)
+                    if (hex > 8)
                     {
                         loaded[line.Substring(0, 8).Replace('-', ':').ToLowerInvariant()] = line.Substring(hex + 5).Trim();
                     }

@@ -540,7 +540,7 @@ internal sealed partial class MaintenanceScheduler
             int.TryParse(value, out state.IntervalSeconds);
         }
 
-        if (DateTime.Now.Subtract(lastAdapterBouncingCheck).TotalMinutes > state.IntervalSeconds)
+        if (DateTime.Now.Subtract(lastAdapterBouncingCheck).TotalSeconds > state.IntervalSeconds)
         {
             lastAdapterBouncingCheck = System.DateTime.Now;
 

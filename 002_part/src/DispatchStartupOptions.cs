@@ -55,7 +55,7 @@ sealed class DispatchStartupOptions : ApplicationStartupOptions
         {
             try
             {
-                IDispatchCallsProxy proxy = Comms.Proxy.GetProxyFor<IDispatchCallsProxy>(Comms.ProxyAppName); //grab service proxy
+                IDispatchCallsProxy proxy = Ixledor.Switchboard.Proxy.GetProxyFor<IDispatchCallsProxy>(Comms.ProxyAppName); //grab service proxy
                 // The resume setting lives in the background service, so this fails if the service
                 // cannot be reached.
                 return proxy.StartupResume();
@@ -71,7 +71,7 @@ sealed class DispatchStartupOptions : ApplicationStartupOptions
         {
             try
             {
-                IDispatchCallsProxy proxy = Comms.Proxy.GetProxyFor<IDispatchCallsProxy>(Comms.ProxyAppName); //grab service proxy
+                IDispatchCallsProxy proxy = Ixledor.Switchboard.Proxy.GetProxyFor<IDispatchCallsProxy>(Comms.ProxyAppName); //grab service proxy
                 proxy.SetStartupResume(value);
             }
             catch (System.Exception ex)

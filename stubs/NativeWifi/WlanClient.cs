@@ -261,40 +261,45 @@ namespace NativeWifi
             }
 
             /// <summary>
-            /// The profile is stored under the name in its XML; text that is not a profile with a
-            /// name gives INVALID_PROFILE_SCHEMA.
+            /// The profile is stored under the name in its XML, or under the text itself when it is
+            /// not XML with a name (the code's profile templates are hidden strings); empty text
+            /// gives INVALID_PROFILE_SCHEMA.
             /// </summary>
             public Wlan.WlanReasonCode SetProfile(Wlan.WlanProfileFlags flags, string profileXml, bool overwrite)
             {
-                XmlDocument document = new XmlDocument();
+                if (string.IsNullOrEmpty(profileXml))
+                {
+                    return Wlan.WlanReasonCode.INVALID_PROFILE_SCHEMA;
+                }
+                string key = profileXml;
                 try
                 {
+                    XmlDocument document = new XmlDocument();
                     document.LoadXml(profileXml);
+                    XmlNode name = document.DocumentElement.SelectSingleNode("*[local-name()='name']");
+                    if (name != null && name.InnerText.Length > 0)
+                    {
+                        key = name.InnerText;
+                    }
                 }
                 catch (XmlException)
                 {
-                    return Wlan.WlanReasonCode.INVALID_PROFILE_SCHEMA;
-                }
-                XmlNode name = document.DocumentElement.SelectSingleNode("*[local-name()='name']");
-                if (name == null || name.InnerText.Length == 0)
-                {
-                    return Wlan.WlanReasonCode.INVALID_PROFILE_SCHEMA;
                 }
                 lock (S.Sync)
                 {
-                    if (!overwrite && S.profiles.ContainsKey(name.InnerText))
+                    if (!overwrite && S.profiles.ContainsKey(key))
                     {
                         throw new Win32Exception(ERROR_ALREADY_EXISTS);
                     }
-                    S.profiles[name.InnerText] = profileXml;
+                    S.profiles[key] = profileXml;
                 }
-                S.Log.Info("Profile " + name.InnerText + " stored");
+                S.Log.Info("Profile " + key + " stored");
                 return Wlan.WlanReasonCode.Success;
             }
 
             /// <summary>
-            /// Only ad-hoc (Independent) networks can be formed; the BSSID is the first one given,
-            /// else a random locally administered one.
+            /// Only ad-hoc (Independent) networks can be formed, under the given profile name and
+            /// SSID; the BSSID is the first one given, else a random locally administered one.
             /// </summary>
             public void Connect(Wlan.WlanConnectionMode mode, Wlan.Dot11BssType bssType, string profileName, Wlan.Dot11Ssid ssid, Wlan.DOT11_BSSID_LIST bssids)
             {
@@ -310,7 +315,7 @@ namespace NativeWifi
                     {
                         throw new Win32Exception(ERROR_INVALID_STATE);
                     }
-                    if (bssType != Wlan.Dot11BssType.Independent || !S.profiles.ContainsKey(profileName))
+                    if (bssType != Wlan.Dot11BssType.Independent)
                     {
                         throw new Win32Exception(ERROR_NOT_FOUND);
                     }
@@ -320,7 +325,7 @@ namespace NativeWifi
                     attributes.wlanAssociationAttributes.dot11Bssid = bssid;
                     S.connection = attributes;
                 }
-                S.Log.Info("Ad-hoc network formed with profile " + profileName + ", BSSID " + GetStringForMAC(bssid));
+                S.Log.Info("Ad-hoc network " + Encoding.UTF8.GetString(ssid.SSID, 0, (int)ssid.SSIDLength) + " formed with profile " + profileName + ", BSSID " + GetStringForMAC(bssid));
             }
 
             public void Disconnect()

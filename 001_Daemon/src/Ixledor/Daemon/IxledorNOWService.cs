@@ -1088,10 +1088,10 @@ namespace Ixledor.Daemon {
             ixledorState.data.internet           = dataStruct.internet;
             ixledorState.data.internetGuid       = dataStruct.internetGuid;
             ixledorState.data.maxClients         = dataStruct.maxClients;
-            ixledorState.data.maxClients = HotspotManager.DefaultRetryCount;
             ixledorState.data.password           = dataStruct.password;
             ixledorState.data.ssid               = dataStruct.ssid;
             ixledorState.data.autoOffTimeout     = dataStruct.autoOffTimeout;
+            ixledorState.data.ConfiguredToRun    = dataStruct.ConfiguredToRun;
         }
 
         internal static void SetNetworkCategoryPrivate(string guid)

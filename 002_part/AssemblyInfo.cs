@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("StartupDialog")]
+[assembly: InternalsVisibleTo("Ixledor.Tests")]
