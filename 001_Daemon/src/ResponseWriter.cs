@@ -20,7 +20,6 @@ internal static class ResponseWriter
             // The channel's Parse (HostNameHelper.ParseHostAndPath) reads the object URI from index 7
             // on, past an "http://" prefix, so the request path is passed in that form.
             headers[CommonTransportKeys.RequestUri] = "http://" + requestLine[1];
-            headers["__HttpVersion"] = requestLine[2];
             headers[CommonTransportKeys.IPAddress] = connection.GetRemoteAddress();
             headers[CommonTransportKeys.ConnectionId] = connection.Id;
             for (string line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))

@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Ixledor.Tests
+{
+    /// <summary>
+    /// Tests of the daemon's state share one collection; the product folder it writes
+    /// (/usr/share/Ixledor) is removed afterwards when it was not there before.
+    /// </summary>
+    [CollectionDefinition("Daemon")]
+    public class DaemonCollection : ICollectionFixture<DaemonCollection.ProductFolder>
+    {
+        public sealed class ProductFolder : IDisposable
+        {
+            public const string Path = "/usr/share/Ixledor";
+            private readonly bool existed = Directory.Exists(Path);
+
+            public void Dispose()
+            {
+                if (!existed && Directory.Exists(Path))
+                {
+                    Directory.Delete(Path, true);
+                }
+            }
+        }
+    }
+}
