@@ -11,6 +11,22 @@ namespace Ixledor.Tests
     [CollectionDefinition("Daemon")]
     public class DaemonCollection : ICollectionFixture<DaemonCollection.ProductFolder>
     {
+        private static bool published;
+
+        /// <summary>
+        /// Starts the service state and publishes the service object once per test run, as the
+        /// service does at start (theme first, then l.ff()).
+        /// </summary>
+        internal static void Publish()
+        {
+            if (!published)
+            {
+                Ixledor.Branding.ThemeFactory.SetDefaultTheme(new IxledorTheme.Theme());
+                l.ff();
+                published = true;
+            }
+        }
+
         public sealed class ProductFolder : IDisposable
         {
             public const string Path = "/usr/share/Ixledor";
