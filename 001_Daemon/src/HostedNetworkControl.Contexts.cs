@@ -8,8 +8,8 @@ internal sealed partial class HostedNetworkControl
     private sealed partial class StartWaitState
     {
         /// <summary>
-        /// The virtual adapter, and with it the device id, only comes up while the hosted network
-        /// runs, so the network is set up and started once here.
+        /// No device id yet: the network is set up and started once so that its virtual adapter
+        /// comes up.
         /// </summary>
         public void PrepareInterfaces()
         {

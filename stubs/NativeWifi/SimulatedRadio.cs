@@ -25,7 +25,6 @@ namespace NativeWifi
         internal static bool radioOn = true;
         internal static bool hostedEnabled = true;
         internal static bool hostedActive;
-        internal static Guid hostedDeviceId = Guid.Empty;
         internal static string hostedSsid;
         internal static int hostedMaxPeers = 100;
         internal static string hostedKey;
@@ -53,10 +52,6 @@ namespace NativeWifi
                 return false;
             }
             hostedActive = active;
-            if (active)
-            {
-                hostedDeviceId = HostedNetworkAdapterGuid;
-            }
             Log.Info("Hosted network " + (active ? "started, SSID " + hostedSsid + ", max peers " + hostedMaxPeers : "stopped"));
             return true;
         }

@@ -48,7 +48,7 @@ namespace NativeWifi
                 status.HostedNetworkState = S.hostedActive ? Wlan.WlanHostedNetworkState.wlan_hosted_network_active
                     : S.hostedEnabled && S.radioOn ? Wlan.WlanHostedNetworkState.wlan_hosted_network_idle
                     : Wlan.WlanHostedNetworkState.wlan_hosted_network_unavailable;
-                status.IPDeviceID = S.hostedDeviceId;
+                status.IPDeviceID = S.hostedEnabled ? S.HostedNetworkAdapterGuid : Guid.Empty;
                 peers = S.hostedActive ? ReadStations(S.hostedMaxPeers) : new List<Wlan.WlanHostedNetworkPeerState>();
             }
             return 0;

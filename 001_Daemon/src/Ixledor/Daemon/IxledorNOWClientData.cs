@@ -15,7 +15,10 @@ namespace Ixledor.Daemon
         public string icon;
         public bool userSetIcon;
         public string vci;
-        public ClientAccessRights accessRights;
+        /// <summary>
+        /// A client first seen starts with a copy of the default rights.
+        /// </summary>
+        public ClientAccessRights accessRights = new ClientAccessRights(IxledorNOWService.DefaultClientAccessRights);
         public DateTime dateconnected;
         public DateTime datefirstseen;
         public ClientState state;

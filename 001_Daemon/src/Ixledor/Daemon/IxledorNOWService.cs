@@ -649,6 +649,7 @@ namespace Ixledor.Daemon {
                     // at the next connect.
                     FirewallControl.ClearBlockListOf(i.MacString);
                 }
+                expit |= i.state != i.tmpState;
                 i.state = i.tmpState;
 
                 // unset cached data for disconnected clients
