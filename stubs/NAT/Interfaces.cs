@@ -6,8 +6,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using NativeWifi;
 
@@ -119,8 +117,8 @@ namespace Ixledor.NAT
 
         /// <summary>
         /// The machine's adapters (no loopback or tunnels), then the simulated radio and, while it
-        /// is active, the hosted network's virtual adapter. An adapter whose id is not a GUID (as on
-        /// Linux, "eth0") gets a stable GUID made from its id.
+        /// is active, the hosted network's virtual adapter. A machine adapter is known by its id (a
+        /// GUID on Windows, the name elsewhere), as Ixledor.Library.Network.Adapter.Information knows it.
         /// </summary>
         public static List<InterfaceData> GetInterfaceList()
         {
@@ -134,14 +132,9 @@ namespace Ixledor.NAT
                 IPInterfaceProperties properties = adapter.GetIPProperties();
                 IPv4InterfaceProperties ipv4Properties = properties.GetIPv4Properties();
                 UnicastIPAddressInformation ipv4 = properties.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
-                Guid guid;
-                if (!Guid.TryParse(adapter.Id, out guid))
-                {
-                    guid = new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(adapter.Id)));
-                }
                 InterfaceData data = new InterfaceData();
                 data.Name = adapter.Name;
-                data.Guid = guid.ToString("B").ToUpperInvariant();
+                data.Guid = adapter.Id;
                 data.Index = ipv4Properties != null ? ipv4Properties.Index : 0;
                 data.Mac = WlanClient.GetStringForMAC(adapter.GetPhysicalAddress().GetAddressBytes());
                 data.Ip = ipv4 != null ? ipv4.Address.ToString() : "0.0.0.0";
