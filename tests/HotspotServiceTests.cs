@@ -113,8 +113,9 @@ namespace Ixledor.Tests
             IxledorNOWClientData client = Assert.Single(ClientServices.GetClientList());
             client.dateconnected = DateTime.Now.AddSeconds(-30);
 
-            Assert.True(IxledorNOWService.Stop().res);
+            Assert.True(((IIxledorNOWService)new IxledorNOWService()).Stop().res);
 
+            Assert.False(Read().settings.ConfiguredToRun);
             Assert.False(SimulatedRadio.HostedNetworkActive);
             Assert.False(NatControl.IsNatting());
             Assert.Equal(SharingStatus.Disabled, IxledorNOWService.GetSharingStatus());
@@ -296,6 +297,8 @@ namespace Ixledor.Tests
         {
             Load();
             Assert.True(IxledorNOWService.StartWith(Ap()).res);
+            ServiceHost.RefreshLicensing();
+            Assert.Equal(SharingStatus.Enabled, IxledorNOWService.GetSharingStatus());
             IxledorNOWService.GetSettings().ssid = "Other-Hotspot";
 
             ServiceHost.RefreshLicensing();

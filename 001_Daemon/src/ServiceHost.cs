@@ -597,13 +597,13 @@ internal sealed class ServiceHost : ServiceBase
         HotspotSettings settings = IxledorNOWService.GetSettings();
         bool mustStop = false;
 
-        // Without permission 4, the SSID must begin with a prefix. The prefix is "ixledor-" or, if
+        // Without permission 4, the SSID must begin with a prefix. The prefix is "Ixledor-" or, if
         // the theme supplies one, its SsidExtension when that is at least 5 characters long, with
         // "-" appended if it is missing.
         if (!HotspotLicense.getInstance().allow(4))
         {
             //verify ssid extension
-            String ssidPrefix = "ixledor-";
+            String ssidPrefix = "Ixledor-";
             if (!string.IsNullOrEmpty(((IxledorTheme.Theme)ThemeProvider.GetCurrentTheme()).SsidExtension) && ((IxledorTheme.Theme)ThemeProvider.GetCurrentTheme()).SsidExtension.Length >= 5)
             {
                 ssidPrefix = ((IxledorTheme.Theme)ThemeProvider.GetCurrentTheme()).SsidExtension;

@@ -4,7 +4,7 @@ using log4net;
 namespace Ixledor.Analytics
 {
     /// <summary>
-    /// Writes each event to the log instead of sending it (DESIGN decision 12).
+    /// Writes each event to the log instead of sending it.
     /// </summary>
     public class Reporter
     {

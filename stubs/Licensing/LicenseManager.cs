@@ -2,7 +2,7 @@
 namespace Ixledor.Licensing
 {
     /// <summary>
-    /// No licence is installed here, and none can be (DESIGN decision 10).
+    /// No licence is installed here, and none can be.
     /// </summary>
     public static class LicenseManager
     {

@@ -33,6 +33,9 @@ namespace Ixledor.Daemon
 
         ActionResult IIxledorNOWService.Stop()
         {
+            // A user's stop clears ConfiguredToRun, as the loop's own stops do, so the restart
+            // checks do not start sharing again; Stop saves it.
+            GetSettings().ConfiguredToRun = false;
             return Stop();
         }
 
