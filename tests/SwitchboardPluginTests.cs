@@ -56,10 +56,30 @@ namespace Ixledor.Tests
         [Fact]
         public void StartupFailsWhenLoginNeverCompletes()
         {
-            Server.StartServer(new List<KeyValuePair<string, ICommsHandler>> { new KeyValuePair<string, ICommsHandler>("RPC2", new NoLoginService()) });
+            Server.StartServer(new List<KeyValuePair<string, ICommsHandler>> { new KeyValuePair<string, ICommsHandler>("RPC2", new StateService(0)) });
             IShareablePlugin plugin = NewPlugin();
             Assert.False(plugin.PreStartup(null));
             Assert.Equal("Please login to Switchboard through the Switchboard tab first", plugin.GetLastError());
+        }
+
+        [Fact]
+        public void AHubLoggedInWithAStateAboveThreeStartsKeepsSharingAndOutlivesAFailingService()
+        {
+            StateService service = new StateService(4);
+            Server.StartServer(new List<KeyValuePair<string, ICommsHandler>> { new KeyValuePair<string, ICommsHandler>("RPC2", service) });
+            IShareablePlugin plugin = NewPlugin();
+
+            Assert.True(plugin.PreStartup(null), plugin.GetLastError());
+            Assert.True(plugin.PostStartup(null));
+            Thread.Sleep(7000);
+            Assert.False(plugin.ShouldStop());
+
+            service.Failing = true;
+            Thread.Sleep(3500);
+            Thread monitor = (Thread)typeof(InterfacePlugin).GetField("t", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            Assert.True(monitor.IsAlive);
+            plugin.PreShutdown(null);
+            Assert.True(monitor.Join(5000));
         }
 
         [Fact]
@@ -78,12 +98,21 @@ namespace Ixledor.Tests
             return plugin;
         }
 
-        private class NoLoginService : ICommsHandler
+        /// <summary>
+        /// A service whose login state is the one given once logged in; its state calls throw while
+        /// Failing.
+        /// </summary>
+        private class StateService : ICommsHandler
         {
+            private readonly int loggedInState;
+            private bool loggedIn;
+            public bool Failing;
+
+            public StateService(int loggedInState) { this.loggedInState = loggedInState; }
             public string GetServer() { return "hub"; }
             public string GetRole() { return "hub"; }
-            public int GetState() { return 0; }
-            public int Login() { return 0; }
+            public int GetState() { if (Failing) throw new InvalidOperationException("unreachable"); return loggedIn ? loggedInState : 0; }
+            public int Login() { loggedIn = true; return 0; }
         }
 
         private class Host : IServerPluginHost

@@ -248,12 +248,11 @@ namespace Ixledor.Switchboard
                     int pollInterval = 500; /* 500 ms */
                     Boolean loginSuccessful = false;
 
-                    // Polls 10 times, 500 ms apart, for about five seconds in total, waiting for
-                    // state 2 exactly, even though isCurrentlyLoggedIn also accepts states of 4 or
-                    // more.
+                    // Polls 10 times, 500 ms apart, for about five seconds in total, waiting for a
+                    // logged-in state as isCurrentlyLoggedIn judges it (2, or 4 or more).
                     for (int time = 0; time < timeOut; time = time + pollInterval)
                     {
-                        if (proxy.GetState() == 2)
+                        if (this.isCurrentlyLoggedIn())
                         {
                             this.Host.LogDebug(this, "Login: login successful");
                             loginSuccessful = true;
@@ -411,11 +410,18 @@ namespace Ixledor.Switchboard
                     // request.
                     while (this.monitorRun)
                     {
-                        // The proxy call is not guarded, so an exception here ends the monitor
-                        // thread.
-                        int state = this.proxy.GetState();
+                        // A failed proxy call is logged and counts as a not-logged-in reading.
+                        int state = -1;
+                        try
+                        {
+                            state = this.proxy.GetState();
+                        }
+                        catch (Exception e)
+                        {
+                            this.Host.LogError(this, "SwitchboardHubMonitor", e);
+                        }
 
-                        if (state == 2)
+                        if (state == 2 || state >= 4)
                         {
                             this.shouldStop = false;
                             error = 0;
