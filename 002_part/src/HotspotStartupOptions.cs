@@ -18,7 +18,10 @@ sealed class HotspotStartupOptions : ApplicationStartupOptions
     {
         Theme theme = new Theme();
 
-        applicationIcon = (new Icon(theme.AppIcon, 128, 128)).ToBitmap();
+        using (Icon icon = new Icon(theme.AppIcon, 128, 128))
+        {
+            applicationIcon = icon.ToBitmap();
+        }
         applicationName = theme.NameLong;
         functionalityStartupText = LibraryFunctions.StartupStrings.AutoStartResume;
         interfaceStartupText = LibraryFunctions.StartupStrings.AutoStartSystray;
