@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -55,6 +57,16 @@ namespace Ixledor.Tests
             Assert.Contains("<maxClients>10</maxClients>", saved);
         }
 
+        [Fact]
+        public void TheRemotingChannelReadsAndListsThePropertiesItWasGiven()
+        {
+            TcpRemotingChannel channel = new TcpRemotingChannel(new Hashtable { { "timeout", 30 } }, null);
+
+            Assert.Equal(30, channel["timeout"]);
+            Assert.Contains("timeout", channel.Keys.Cast<object>());
+            Assert.Equal(30, channel.Properties["timeout"]);
+        }
+
         public void Dispose()
         {
             if (daemon != null && !daemon.HasExited)
@@ -62,7 +74,10 @@ namespace Ixledor.Tests
                 daemon.Kill();
                 daemon.WaitForExit();
             }
-            Directory.Delete(root, true);
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, true);
+            }
         }
 
         private string Log()

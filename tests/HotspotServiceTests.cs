@@ -33,7 +33,7 @@ namespace Ixledor.Tests
         private static readonly string Licence = Directories.Cache(BuildVersion.ProductTag) + StringLookup.tg(-1355917000);
         private const string Windows = "/usr/share/Ixledor/windows";
         private readonly string dumps = Path.Combine(Path.GetTempPath(), "ixledor-dumps-" + Guid.NewGuid().ToString("N"));
-        private static readonly string[] RevertedRules = { "Ixledor DNS Override Page", "Ixledor DNS TCP", StringLookup.tg(-1355923139), StringLookup.tg(-1355923109) };
+        private static readonly string[] RevertedRules = { "Ixledor DNS", "Ixledor DHCP", "Ixledor DNS Override Page", "Ixledor DNS TCP", StringLookup.tg(-1355923139), StringLookup.tg(-1355923109) };
 
         public HotspotServiceTests()
         {
@@ -187,6 +187,10 @@ namespace Ixledor.Tests
             Call(manager, "OnConnectedClientCountChanged", 0);
             Call(manager, "OnSharingStatusChanged", SharingStatus.Enabled);
             Assert.True(timer.Enabled);
+            manager.SetPausePolicy(PausePolicy.NEVER);
+            Assert.False(timer.Enabled);
+            manager.SetPausePolicy(PausePolicy.ONNOINTERNET);
+            Assert.True(timer.Enabled);
             Call(manager, "OnConnectedClientCountChanged", 1);
             Assert.False(timer.Enabled);
 
@@ -261,7 +265,7 @@ namespace Ixledor.Tests
             Load();
 
             Assert.True(IxledorNOWService.StartWith(Ap()).res);
-            Assert.Subset(new HashSet<string>(new Policy().Rules.Select(r => r.Name)), new HashSet<string>(RevertedRules.Concat(new[] { "Ixledor DNS", "Ixledor DHCP" })));
+            Assert.Subset(new HashSet<string>(new Policy().Rules.Select(r => r.Name)), new HashSet<string>(RevertedRules));
 
             Assert.True(IxledorNOWService.Stop().res);
             Assert.Empty(new Policy().Rules.Select(r => r.Name).Intersect(RevertedRules));
@@ -351,7 +355,6 @@ namespace Ixledor.Tests
         private static void RunLoop()
         {
             MaintenanceScheduler.Stop();
-            Field(typeof(MaintenanceScheduler), "loopThread").SetValue(null, null);
             Field(typeof(MaintenanceScheduler), "loopCounter").SetValue(null, -1);
             MaintenanceScheduler.Start();
         }

@@ -32,8 +32,9 @@ sealed class FirewallRuleInstaller
             Ixledor.Library.Firewall.RemoveFirewallRules(rules);
             Log.Debug("Removed firewall rule using controlled wrapper");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error("Could not remove the installer's firewall rule", ex);
         }
     }
 
@@ -58,8 +59,9 @@ sealed class FirewallRuleInstaller
             Ixledor.Library.Firewall.AddFirewallRules(rules);
             Log.Debug("Added firewall rule using controlled wrapper");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error("Could not add the installer's firewall rule", ex);
         }
     }
 }

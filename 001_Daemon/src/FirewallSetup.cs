@@ -102,20 +102,18 @@ sealed class FirewallSetup
     public static bool ApplyFirewallRules()
     {
         DisableInboundBlock();
-        AddPortRules();
-        AllowPrograms();
-        return true;
+        return AddPortRules() & AllowPrograms();
     }
 
     public static bool RevertFirewallRules()
     {
-        RemovePrograms();
+        bool removed = RemovePrograms() & Ixledor.Library.Firewall.RemoveFirewallRules(new PortFirewallRules());
         if (inboundBlockWasActive)
         {
             RestoreInboundBlock();
             inboundBlockWasActive = false;
         }
-        return true;
+        return removed;
     }
 
     private static void DisableInboundBlock()

@@ -442,8 +442,8 @@ internal sealed partial class HostedNetworkControl
     /// </summary>
     private static List<string> GuidsOfVirtualAdapters()
     {
-        // Returns whatever was collected before a failure; an error opening the client gives an
-        // empty list, logged nowhere.
+        // Returns whatever was collected before a failure; an error opening the client is logged
+        // and gives an empty list.
         List<string> list = new List<string>();
         WlanClient client = null;
         try
@@ -470,8 +470,9 @@ internal sealed partial class HostedNetworkControl
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Logger.Error(DriverFileStrings.ERR_OS_REQUEST, ex);
         }
         finally
         {
@@ -527,7 +528,9 @@ internal sealed partial class HostedNetworkControl
                             list.Add(nameResult);
                         }
                     }
+                    connectionKey.Close();
                 }
+                classSubKey.Close();
             }
         }
         catch (Exception ex)

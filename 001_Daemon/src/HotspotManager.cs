@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.ServiceProcess;
 using System.Threading;
 using System.Xml;
@@ -73,9 +74,9 @@ internal sealed partial class HotspotManager
         if(svc.Status != ServiceControllerStatus.Stopped)
         {
 		    svc.Stop();
+		    svc.WaitForStatus(ServiceControllerStatus.Stopped);
         }
-		// Start is issued straight after Stop without waiting for the Stopped state, so it can
-		// throw while the service is still shutting down.
+		// Start is issued once the service has reached the Stopped state.
 		svc.Start();
 	}
 
@@ -148,11 +149,13 @@ internal sealed partial class HotspotManager
                                 }
                             }
                         }
+                        subKey.Close();
                     }
                     catch(Exception)
                     {
                     }
                 }
+                reg.Close();
             }
         }
         catch(Exception ex)
@@ -236,24 +239,24 @@ internal sealed partial class HotspotManager
 					    var profileName = IxledorNOWService.internalWifiName;
 					    var profilePart1 = StringLookup.tg(-1355928590);
 					    var profilePart2 = StringLookup.tg(-1355928828);
-					    // The format arguments are SSID, password, profile name and the two fixed
-					    // fragments, in that order; an encryption value not handled below leaves
-					    // the XML empty.
+					    // The format arguments are SSID, password (both XML-escaped), profile name and
+					    // the two fixed fragments, in that order; an encryption value not handled
+					    // below leaves the XML empty.
 					    if(settings.currentAPMode.enc == EncryptionMethod.WPA2)
 					    {
 						    profileXml = string.Format(StringLookup.tg(-1355928789),
-							    settings.ssid,settings.password,profileName,profilePart1, profilePart2);
+							    SecurityElement.Escape(settings.ssid), SecurityElement.Escape(settings.password), profileName, profilePart1, profilePart2);
 					    }
 					    else if (settings.currentAPMode.enc == EncryptionMethod.WEP)
 					    {
 						    profileXml = string.Format(StringLookup.tg(-1355929127),
-							    settings.ssid, settings.password, profileName, profilePart1, profilePart2);
+							    SecurityElement.Escape(settings.ssid), SecurityElement.Escape(settings.password), profileName, profilePart1, profilePart2);
 					    }
 					    else if(settings.currentAPMode.enc == EncryptionMethod.NONE)
 					    {
 						    profileXml = string.Format(
 							    StringLookup.tg(-1355929523),
-							    settings.ssid, settings.password, profileName, profilePart1, profilePart2);
+							    SecurityElement.Escape(settings.ssid), SecurityElement.Escape(settings.password), profileName, profilePart1, profilePart2);
 					    }
 						Logger.Debug(profileXml);
 						

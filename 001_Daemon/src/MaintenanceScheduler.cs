@@ -43,9 +43,8 @@ internal sealed partial class MaintenanceScheduler
 
 
     /// <summary>
-    /// Starting twice reuses the same thread object. A thread that has already run to completion
-    /// cannot be started again, so the IsAlive check only guards against starting a thread that is
-    /// still running.
+    /// Starting twice reuses the same thread object while it runs; Stop drops the finished thread,
+    /// so a Start after a Stop creates a new one.
     /// </summary>
     public static void Start()
     {
@@ -97,6 +96,7 @@ internal sealed partial class MaintenanceScheduler
                 {
                     if (loopThread.IsAlive)
                         loopThread.Join();
+                    loopThread = null;
 
                 }
             }
@@ -113,8 +113,8 @@ internal sealed partial class MaintenanceScheduler
     private static void BackgroundLoop()
     {
 
-        // This client is never used in the loop body; the driver check below creates and disposes
-        // its own WlanClient on each pass that runs it.
+        // This client is never used in the loop body and is disposed when the loop ends; the driver
+        // check below creates and disposes its own WlanClient on each pass that runs it.
         NativeWifi.WlanClient wlanClient = new WlanClient();
         while (running)
         {
@@ -473,6 +473,7 @@ internal sealed partial class MaintenanceScheduler
                 Logger.Fatal("Error in BackgroundLoopThread.", ex);
             }
         }
+        wlanClient.Dispose();
     }
     /// <summary>
     /// This starts a background worker from UpdateCheckState at most once per interval. The

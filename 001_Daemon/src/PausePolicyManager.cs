@@ -136,7 +136,7 @@ internal sealed class PausePolicyManager
             }
         }
 
-        if (!driverStatus)
+        if (!driverStatus || pausePolicy == PausePolicy.NEVER)
         {
             Log.Debug(StringLookup.tg(-1355916379));
             CancelPause();

@@ -299,8 +299,9 @@ sealed class PluginHost : IPluginHost, IPluginHostLarge, IServerPluginHost
             new Guid(guid);
             Ixledor.NAT.NatControl.SetGatewayInterface(guid);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error("Could not override the internet adapter with " + guid, ex);
         }
     }
 

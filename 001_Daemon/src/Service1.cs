@@ -348,8 +348,8 @@ internal sealed class AdapterPowerController
             {
                 Microsoft.Win32.RegistryKey instances = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}");
                 // The registry subkeys under the network adapter class are walked to find the one
-                // whose NetCfgInstanceId matches a requested GUID. Its DriverDesc is then used to
-                // find WMI objects.
+                // whose NetCfgInstanceId matches a requested GUID. That GUID is then used to find
+                // the WMI objects.
                 foreach (string subkey_name in instances.GetSubKeyNames())
                 {
                     try
@@ -372,8 +372,8 @@ internal sealed class AdapterPowerController
                                         try
                                         {
                                             // Matching is a case-insensitive prefix test of
-                                            // SettingID against the driver description.
-                                            if (((string)o["SettingID"]).ToLower().StartsWith(instance_driver.ToLower()))
+                                            // SettingID, the adapter GUID, against the instance id.
+                                            if (((string)o["SettingID"]).ToLower().StartsWith(instance_desc.ToLower()))
                                             {
                                                 Log.Debug("instance found: " + o["PowerManagementSupported"]);
                                                 // Put is called only when the value differs, which
@@ -392,12 +392,16 @@ internal sealed class AdapterPowerController
                                             Log.Error("trying to update a network adapter - ", abort_update);
                                         }
                                     }
+                                    moc.Dispose();
+                                    objMC.Dispose();
                                 }
                             }
                         }
+                        instance.Close();
                     }
                     catch (Exception) { }
                 }
+                instances.Close();
             }
         }
         catch (Exception ex)

@@ -213,6 +213,7 @@ internal sealed class ServiceHost : ServiceBase
             workerStart = new ThreadStart(RunWorker);
         }
 
+        worker = new i();
         Thread workerThread = new Thread(workerStart);
         workerThread.IsBackground = true;
         workerThread.Start();
@@ -647,9 +648,7 @@ internal sealed class ServiceHost : ServiceBase
 
     private static void RunWorker()
     {
-        // The worker field is assigned on the background thread, so ShutdownService may still see
-        // null and skip stopping it.
-        worker = new i();
+        // The worker field is assigned before this thread starts, so ShutdownService always sees it.
         Console.WriteLine("IxledorService worker starting");
         worker.yo();
     }

@@ -298,8 +298,14 @@ internal sealed class SettingsPersistence
                 }
                 // make the new file & store
                 TextWriter writer = new StreamWriter(PersistentStorageXML.UserStoragePath);
-                serializer.Serialize(writer, settings);
-                writer.Close();
+                try
+                {
+                    serializer.Serialize(writer, settings);
+                }
+                finally
+                {
+                    writer.Close();
+                }
 
                 // backup the file
                 if (File.Exists(PersistentStorageXML.UserStoragePlaintextPath))

@@ -270,11 +270,11 @@ internal sealed class TcpRemotingChannel : BaseChannelWithProperties, IChannelRe
 
     #region BaseChannelWithProperties Members
     public override object this[Object key] {
-        get { return this.Properties[key]; }
-        set { this.Properties[key] = value; }
+        get { return this.serverSink.Properties[key]; }
+        set { this.serverSink.Properties[key] = value; }
     }
 
-    public override ICollection Keys { get { return this.Properties.Keys; } }
+    public override ICollection Keys { get { return this.serverSink.Properties.Keys; } }
 
     #endregion
 }

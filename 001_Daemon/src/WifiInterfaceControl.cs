@@ -57,7 +57,7 @@ sealed class WifiInterfaceControl
                 client = null;
             }
         }
-        return InterfaceState.HardwareRadioOff;
+        return InterfaceState.NotPresent;
     }
 
     internal static bool SetRadioState(string guid, bool state)

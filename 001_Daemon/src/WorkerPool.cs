@@ -4,6 +4,7 @@ using System.Threading;
 using System.Runtime.Remoting;
 
 using Ixledor.Library.Threading;
+using log4net;
 
 /// <summary>
 /// Pool of threads ready to run arbitrary tasks.
@@ -39,6 +40,8 @@ internal sealed class WorkerPool
     private ArrayList threads = new ArrayList();
 
     static private object instanceLock = new object();
+
+    private static readonly ILog Log = LogManager.GetLogger(typeof(WorkerPool));
 
     /// <summary>
     /// Returns the shared pool and registers a reference to it.
@@ -211,7 +214,10 @@ internal sealed class WorkerPool
 					        executable = (ThreadStart) workQueue.Dequeue();
 				        else 
                         {
-				            idleThreadCount--;
+				            // An Enqueue may already have claimed this worker and had its task
+				            // taken by another worker, so the count is not taken below 0.
+				            if (idleThreadCount > 0)
+				                idleThreadCount--;
 				            // workerIdle is reset once no idle workers remain, so waiters are not
 				            // woken when no worker is available.
 				            if(idleThreadCount == 0)
@@ -232,8 +238,9 @@ internal sealed class WorkerPool
 		        // perform execution WITHOUT holding lock
 		        executable();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Error("A queued task failed", ex);
             }	
     	} 
     }	   

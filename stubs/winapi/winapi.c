@@ -1,5 +1,6 @@
 // Stand-in for kernel32/ole32/iphlpapi/dbghelp: the Windows DLL functions the daemon P/Invokes, see README.
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 
 #define ES_CONTINUOUS 0x80000000u
@@ -61,6 +62,11 @@ uint32_t GetIpNetTable2(uint32_t family, void **table)
 {
     *table = NULL;
     return ERROR_NOT_FOUND;
+}
+
+void FreeMibTable(void *memory)
+{
+    free(memory);
 }
 
 // dbghelp: no dumps are written here.

@@ -72,6 +72,9 @@ namespace Ixledor.Daemon {
         [DllImport("iphlpapi.dll", EntryPoint = "GetIpNetTable2")]
         private static extern int GetIpNetTable2(uint family, ref IntPtr table);
 
+        [DllImport("iphlpapi.dll", EntryPoint = "FreeMibTable")]
+        private static extern void FreeMibTable(IntPtr table);
+
         public IxledorNOWService()
         {
             singleton = this;
@@ -228,7 +231,7 @@ namespace Ixledor.Daemon {
                     }
                     log.Debug("Interface " + guid + " has ip " + firstIp);
                     bool found = false;
-                    for (int i = 0; i < ips.Length; i++)
+                    for (int i = 0; ips != null && i < ips.Length; i++)
                     {
                         log.Debug("Interface " + guid + " has ip " + ips[i]);
                         // Every address on the hotspot adapter other than the picked hotspot IP is
@@ -710,6 +713,8 @@ namespace Ixledor.Daemon {
                 IpNetRow2[] Table = new IpNetRow2[numEntries];
                 for (int i = 0; i < numEntries; ++i)
                     Table[i] = (IpNetRow2)System.Runtime.InteropServices.Marshal.PtrToStructure(new System.IntPtr(rowPtr.ToInt64() + (i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(IpNetRow2)))), typeof(IpNetRow2));
+                // The rows are copied, so the table the API allocated is freed here.
+                FreeMibTable(TcpTablePtr);
                 for (int i = 0; i < numEntries; i++)
                 {
                     try
@@ -1025,6 +1030,7 @@ namespace Ixledor.Daemon {
                         cl.Send(b, b.Length, i.IP, 9);
                     }
                 }
+                cl.Close();
             }
             catch (Exception e)
             {
@@ -1126,15 +1132,16 @@ namespace Ixledor.Daemon {
                 // Connected clients have their time up to now added before the settings are saved.
                 foreach (IxledorNOWClientData i in ClientServices.GetClientList())
                 {
-                    if (i.state == ClientState.Connected)
+                    if (i.state == ClientState.Connected && now.CompareTo(i.dateconnected) > 0)
                     {
                         i.secondsConnected += Convert.ToUInt64(now.Subtract(i.dateconnected).TotalSeconds);
                     }
                 }
                 SettingsPersistence.SaveSettings();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error("Failed to save the client data", e);
             }
 
         }
@@ -1570,8 +1577,10 @@ namespace Ixledor.Daemon {
                 try
                 {
                     hotspotConfigureMutex.WaitOne();
-                    if (SettingsApplier.BeforeStop() && PluginDispatcher.RunPreShutdown() && InterfaceReporter.StopSharing() && FirewallSetup.RevertFirewallRules()
-                        && HotspotManager.StopHostedNetwork() && InterfaceConfigurator.TryResetInterface() && SettingsApplier.AfterStop() && PluginDispatcher.RunPostShutdown())
+                    // Every step runs even when an earlier one fails; the hotspot counts as stopped
+                    // only when all of them succeed.
+                    if (SettingsApplier.BeforeStop() & PluginDispatcher.RunPreShutdown() & InterfaceReporter.StopSharing() & FirewallSetup.RevertFirewallRules()
+                        & HotspotManager.StopHostedNetwork() & InterfaceConfigurator.TryResetInterface() & SettingsApplier.AfterStop() & PluginDispatcher.RunPostShutdown())
                     {
                         if (AdapterPowerController.DefaultPowerState == AdapterPowerManagementState.HYBRID)
                             AdapterPowerController.SetAdapterPowerSaving(ixledorState.data.currentAPGuid, true);
@@ -1652,7 +1661,7 @@ namespace Ixledor.Daemon {
                 long startedAt = GetLastStartTicks();
                 long curAt = DateTime.Now.Ticks;
                 long timeInHotspotDeltaTicks = curAt - startedAt;
-                EventTracker.TrackTimedEvent("HandlerEvent", "DaemonStopAttempt", ixledorState.data.currentAPMode.mode.ToString() + "-" + ixledorState.data.currentAPMode.enc.ToString(), (int)timeInHotspotDeltaTicks);
+                EventTracker.TrackTimedEvent("HandlerEvent", "DaemonStopAttempt", ixledorState.data.currentAPMode.mode.ToString() + "-" + ixledorState.data.currentAPMode.enc.ToString(), (int)TimeSpan.FromTicks(timeInHotspotDeltaTicks).TotalSeconds);
             }
             catch (Exception e)
             {
