@@ -411,17 +411,17 @@ namespace Ixledor.Switchboard
                     while (this.monitorRun)
                     {
                         // A failed proxy call is logged and counts as a not-logged-in reading.
-                        int state = -1;
+                        Boolean loggedIn = false;
                         try
                         {
-                            state = this.proxy.GetState();
+                            loggedIn = this.isCurrentlyLoggedIn();
                         }
                         catch (Exception e)
                         {
                             this.Host.LogError(this, "SwitchboardHubMonitor", e);
                         }
 
-                        if (state == 2 || state >= 4)
+                        if (loggedIn)
                         {
                             this.shouldStop = false;
                             error = 0;
