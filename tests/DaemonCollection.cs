@@ -15,14 +15,14 @@ namespace Ixledor.Tests
 
         /// <summary>
         /// Starts the service state and publishes the service object once per test run, as the
-        /// service does at start (theme first, then l.ff()).
+        /// service does at start (theme first, then ServerConfig.StartConfig()).
         /// </summary>
         internal static void Publish()
         {
             if (!published)
             {
                 Ixledor.Branding.ThemeFactory.SetDefaultTheme(new IxledorTheme.Theme());
-                l.ff();
+                ServerConfig.StartConfig();
                 published = true;
             }
         }

@@ -21,8 +21,8 @@ namespace Ixledor.Tests
         {
             using (LogCapture log = new LogCapture())
             {
-                i worker = new i();
-                Thread thread = new Thread(worker.yo);
+                TelemetryService worker = new TelemetryService();
+                Thread thread = new Thread(worker.Run);
                 thread.Start();
 
                 DDBReportManager.AddErrorStart("{6F1D2A3C-8B4E-4C57-9A10-2B3C4D5E6F70}", 0xCF006002u, new ixledorstats { apStartAttemptsSinceStartup = 3 });
@@ -30,7 +30,7 @@ namespace Ixledor.Tests
 
                 Assert.True(SpinWait.SpinUntil(() => log.Text.Contains("DriverDB / StartFailed / 0xCF006002 {6F1D2A3C-8B4E-4C57-9A10-2B3C4D5E6F70} attempts=0/3")
                     && log.Text.Contains("HandlerEvent / DaemonStartAttempt / AP-WPA2 / 4"), 5000));
-                worker.yp();
+                worker.Stop();
                 Assert.True(thread.Join(5000));
             }
         }

@@ -33,7 +33,7 @@ internal sealed class ClientConnection
 
     public void Dispatch()
     {
-        ResponseWriter.me(this);
+        ResponseWriter.ReadRequest(this);
     }
 
     public IPAddress GetRemoteAddress()

@@ -10,7 +10,7 @@ internal sealed partial class HotspotManager
         /// Starts the hosted network with the SSID, key and client limit of Context.Settings; a
         /// failed start is retried once after restarting the WLAN service.
         /// </summary>
-        public void mn()
+        public void Run()
         {
             Started = Start(Context.Settings);
             if (!Started)

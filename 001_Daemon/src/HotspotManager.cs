@@ -327,7 +327,7 @@ internal sealed partial class HotspotManager
 			    Logger.Debug(StringLookup.tg(-1355928146));
 			    
 			    attempt.Started = false;
-			    var startThread = new Thread(new ThreadStart(attempt.mn));
+			    var startThread = new Thread(new ThreadStart(attempt.Run));
 			    
 			    // Start asynchronous sharing setup
 			    startThread.Start();

@@ -366,7 +366,7 @@ internal sealed partial class MaintenanceScheduler
                         }
 
                         // Shut off Wifi, because internet is now available on the Ethernet Interface.
-                        if (doShutoffWifi && IxledorNOWService.GetSharingStatus() == SharingStatus.Enabled && SettingsApplier.nm())
+                        if (doShutoffWifi && IxledorNOWService.GetSharingStatus() == SharingStatus.Enabled && SettingsApplier.ShouldStop())
                         {
                             Logger.Debug("internet is now available on the Ethernet Interface, stopping sharing");
                             // ConfiguredToRun is cleared before Stop so that the restart checks in

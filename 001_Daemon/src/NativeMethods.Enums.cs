@@ -3,17 +3,17 @@
 /// </summary>
 sealed partial class NativeMethods
 {
-    public enum AccessFlags
+    public enum RpcAuthnLevel
     {
         None = 1
     }
 
-    public enum OpenMode
+    public enum RpcImpLevel
     {
-        OpenExisting = 3
+        Impersonate = 3
     }
 
-    public enum FileFlags
+    public enum EoAuthnCap
     {
         None = 0
     }

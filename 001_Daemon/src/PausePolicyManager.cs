@@ -91,7 +91,7 @@ internal sealed class PausePolicyManager
         Boolean driverStatus;
 
         hasInternet = HasInternet(this.providerInterface);
-        driverStatus = (PluginDispatcher.CheckOkToPause() && SettingsApplier.nl());
+        driverStatus = (PluginDispatcher.CheckOkToPause() && SettingsApplier.CheckOkToPause());
 
         if (!driverStatus || pausePolicy == PausePolicy.NEVER)
         {
@@ -170,7 +170,7 @@ internal sealed class PausePolicyManager
     private void OnPauseTimerElapsed(Object Sender, ElapsedEventArgs E) {
         Log.Debug(StringLookup.tg(-1355916523));
         StopPauseTimer();
-        if ((PluginDispatcher.CheckOkToPause() && SettingsApplier.nl()) == false)
+        if ((PluginDispatcher.CheckOkToPause() && SettingsApplier.CheckOkToPause()) == false)
         {
             Log.Debug(StringLookup.tg(-1355916533));
             return;

@@ -38,7 +38,7 @@ sealed class PluginHost : IPluginHost, IPluginHostLarge, IServerPluginHost
     private PluginHost()
     {
         LoadSettings();
-        ServiceRegistry.nv(new ServiceRegistry.InstanceProvider(GetInstance));
+        ServiceRegistry.Register(new ServiceRegistry.InstanceProvider(GetInstance));
         Ixledor.Daemon.IxledorNOWService.ConnectedClientCountChange += OnConnectedClientCountChange;
         Ixledor.Daemon.IxledorNOWService.HasInternetChange += OnHasInternetChange;
     }
@@ -386,12 +386,12 @@ sealed class PluginHost : IPluginHost, IPluginHostLarge, IServerPluginHost
     {
         Log.Debug(string.Concat(StringLookup.tg(-1355934385), count));
         PluginDispatcher.NotifyClientConnect(count);
-        SettingsApplier.nh(count);
+        SettingsApplier.NotifyClientConnect(count);
     }
 
     private static void OnHasInternetChange(bool hasInternet)
     {
         Log.Debug(string.Concat(StringLookup.tg(-1355934563), hasInternet));
-        SettingsApplier.ni(hasInternet);
+        SettingsApplier.NotifyHasInternet(hasInternet);
     }
 }

@@ -18,7 +18,7 @@ internal sealed class ServiceLauncher
         int err;
         try
         {
-            err = NativeMethods.CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.AccessFlags.None, NativeMethods.OpenMode.OpenExisting, IntPtr.Zero, NativeMethods.FileFlags.None, IntPtr.Zero);
+            err = NativeMethods.CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.RpcAuthnLevel.None, NativeMethods.RpcImpLevel.Impersonate, IntPtr.Zero, NativeMethods.EoAuthnCap.None, IntPtr.Zero);
             if (err != 0)
             {
                 System.Console.WriteLine("setenv failed.");

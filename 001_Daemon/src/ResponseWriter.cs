@@ -9,7 +9,7 @@ using System.Text;
 /// </summary>
 internal static class ResponseWriter
 {
-    internal static void me(ClientConnection connection)
+    internal static void ReadRequest(ClientConnection connection)
     {
         try
         {
@@ -48,7 +48,7 @@ internal static class ResponseWriter
         }
     }
 
-    internal static void me(ClientConnection connection, int statusCode, ITransportHeaders headers, Stream body)
+    internal static void WriteResponse(ClientConnection connection, int statusCode, ITransportHeaders headers, Stream body)
     {
         MemoryStream content = new MemoryStream();
         if (body != null)

@@ -28,16 +28,16 @@ internal sealed class ServerSink : IChannelSinkBase, IServerChannelSink
 
             switch (processing) {
                 case ServerProcessing.Complete:
-                    ResponseWriter.me(connection, 200, rspHeaders, rspStream);
+                    ResponseWriter.WriteResponse(connection, 200, rspHeaders, rspStream);
                     break;
                 case ServerProcessing.OneWay:
-                    ResponseWriter.me(connection, 200, null, null);
+                    ResponseWriter.WriteResponse(connection, 200, null, null);
                     break;
             }
         } catch (Exception) {
             if (!oneWay) {
                 try {
-                    ResponseWriter.me(connection, 500, null, null);
+                    ResponseWriter.WriteResponse(connection, 500, null, null);
                 } catch (Exception) {
                 }
             }

@@ -52,7 +52,7 @@ internal sealed class ServiceHost : ServiceBase
     /// </summary>
     private static ServiceHost instance = null;
 
-    private static i worker = null;
+    private static TelemetryService worker = null;
 
     /// <summary>
     /// True if this service is in shutdown mode.
@@ -213,7 +213,7 @@ internal sealed class ServiceHost : ServiceBase
             workerStart = new ThreadStart(RunWorker);
         }
 
-        worker = new i();
+        worker = new TelemetryService();
         Thread workerThread = new Thread(workerStart);
         workerThread.IsBackground = true;
         workerThread.Start();
@@ -289,7 +289,7 @@ internal sealed class ServiceHost : ServiceBase
         try
         {
             Logger.Info("ServerConfig.StartConfig()");
-            l.ff();
+            ServerConfig.StartConfig();
         }
         catch (Exception ex)
         {
@@ -363,7 +363,7 @@ internal sealed class ServiceHost : ServiceBase
 
         if (worker != null)
         {
-            worker.yp();
+            worker.Stop();
         }
 
         //now also close the driver library
@@ -407,8 +407,8 @@ internal sealed class ServiceHost : ServiceBase
         try
         {
             // A non-zero result aborts the launch before the service is constructed.
-            int result = NativeMethods.CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.AccessFlags.None, NativeMethods.OpenMode.OpenExisting,
-                IntPtr.Zero, NativeMethods.FileFlags.None, IntPtr.Zero);
+            int result = NativeMethods.CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, NativeMethods.RpcAuthnLevel.None, NativeMethods.RpcImpLevel.Impersonate,
+                IntPtr.Zero, NativeMethods.EoAuthnCap.None, IntPtr.Zero);
             if (result != 0)
             {
                 Console.WriteLine("Could not set timer specifications");
@@ -650,6 +650,6 @@ internal sealed class ServiceHost : ServiceBase
     {
         // The worker field is assigned before this thread starts, so ShutdownService always sees it.
         Console.WriteLine("IxledorService worker starting");
-        worker.yo();
+        worker.Run();
     }
 }

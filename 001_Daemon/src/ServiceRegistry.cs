@@ -7,7 +7,7 @@ internal static class ServiceRegistry
 
     internal static InstanceProvider PluginHostProvider;
 
-    internal static void nv(InstanceProvider provider)
+    internal static void Register(InstanceProvider provider)
     {
         PluginHostProvider = provider;
     }

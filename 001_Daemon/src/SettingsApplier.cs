@@ -35,7 +35,7 @@ internal static class SettingsApplier
     /// <summary>
     /// The connected client count changed.
     /// </summary>
-    public static void nh(int connectedClientCount)
+    public static void NotifyClientConnect(int connectedClientCount)
     {
         Ask("OnClientConnect", true, (plugin, adapter) => { plugin.OnClientConnect(adapter, connectedClientCount); return true; });
     }
@@ -43,7 +43,7 @@ internal static class SettingsApplier
     /// <summary>
     /// The hotspot's internet came or went.
     /// </summary>
-    public static void ni(bool hasInternet)
+    public static void NotifyHasInternet(bool hasInternet)
     {
         Ask("OnHasInternet", true, (plugin, adapter) => { plugin.OnHasInternet(hasInternet); return true; });
     }
@@ -51,7 +51,7 @@ internal static class SettingsApplier
     /// <summary>
     /// May the hotspot be paused? An exception counts as yes, as in PluginDispatcher.
     /// </summary>
-    public static bool nl()
+    public static bool CheckOkToPause()
     {
         return Ask("IsOkToPause", true, (plugin, adapter) => plugin.IsOkToPause(adapter));
     }
@@ -59,7 +59,7 @@ internal static class SettingsApplier
     /// <summary>
     /// Does the plug-in want sharing stopped?
     /// </summary>
-    public static bool nm()
+    public static bool ShouldStop()
     {
         return Ask("ShouldStop", false, (plugin, adapter) => plugin.ShouldStop());
     }

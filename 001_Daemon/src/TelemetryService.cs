@@ -4,16 +4,16 @@ using Ixledor.Analytics;
 using log4net;
 
 /// <summary>
-/// The telemetry worker: sends the queued telemetry events to the analytics reporter until it is
+/// The telemetry service: sends the queued telemetry events to the analytics reporter until it is
 /// stopped.
 /// </summary>
-internal sealed class i
+internal sealed class TelemetryService
 {
-    private static readonly ILog Log = LogManager.GetLogger(typeof(i));
+    private static readonly ILog Log = LogManager.GetLogger(typeof(TelemetryService));
 
     private readonly CancellationTokenSource stop = new CancellationTokenSource();
 
-    public void yo()
+    public void Run()
     {
         Log.Info("telemetry worker started");
         Reporter reporter = Reporter.GetDefaultReporter();
@@ -30,7 +30,7 @@ internal sealed class i
         Log.Info("telemetry worker stopped");
     }
 
-    public void yp()
+    public void Stop()
     {
         stop.Cancel();
     }

@@ -5,18 +5,18 @@ using System.ServiceModel;
 using Ixledor.Daemon;
 
 /// <summary>
-/// ServerConfig: starts the service state and publishes one IxledorNOWService object over WCF
+/// Starts the service state and publishes one IxledorNOWService object over WCF
 /// (http://127.0.0.1:8733/IxledorNOWService) and over the remoting channel (127.0.0.1:8734,
 /// object URI IxledorNOWService). The fields keep what it starts alive.
 /// </summary>
-internal static class l
+internal static class ServerConfig
 {
     private static AppBootstrap bootstrap;
     private static IxledorNOWService service;
     private static System.ServiceModel.ServiceHost wcfHost;
     private static TcpRemotingChannel channel;
 
-    public static void ff()
+    public static void StartConfig()
     {
         bootstrap = new AppBootstrap();
         service = new IxledorNOWService();
