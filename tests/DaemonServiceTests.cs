@@ -21,7 +21,7 @@ namespace Ixledor.Tests
         [Fact]
         public void ServiceStartsSuspendsResumesAndStopsByControlFile()
         {
-            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_Daemon/bin/Debug"));
+            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../Ixledor.Daemon/bin/Debug"));
             Directory.CreateDirectory(root);
             Directory.CreateDirectory(DaemonCollection.ProductFolder.Path);
             ProcessStartInfo start = new ProcessStartInfo("unshare", "-n -m --propagation private sh -c \"ip link set lo up && mount --bind " + root + " " + DaemonCollection.ProductFolder.Path
