@@ -114,38 +114,37 @@ namespace Ixledor.Daemon {
 
         public static void Getminidump(string directory)
         {
-            StringBuilder tmp_s = new StringBuilder(256);
+            StringBuilder windowsDir = new StringBuilder(256);
             try
             {
-                if (GetWindowsDirectory(tmp_s, 256) != 0)
+                if (GetWindowsDirectory(windowsDir, 256) != 0)
                 {
-                    string dir = tmp_s.ToString() + @"\minidump";
+                    string dir = windowsDir.ToString() + @"\minidump";
                     if (Directory.Exists(dir))
                     {
-                        String[] my = Directory.GetFiles(dir, "Ixledor.Hotspot.*-*.DMP");
-                        foreach (string n in my)
+                        String[] dumpFiles = Directory.GetFiles(dir, "Ixledor.Hotspot.*-*.DMP");
+                        foreach (string dumpPath in dumpFiles)
                         {
                             //only get the last 14 days
-                            DateTime t = File.GetCreationTime(n);
+                            DateTime created = File.GetCreationTime(dumpPath);
                             // Only dumps created within the last 14 days are copied. Older dumps
                             // are left where they are.
-                            if (DateTime.Now.Subtract(t).TotalDays <= 14)
+                            if (DateTime.Now.Subtract(created).TotalDays <= 14)
                             {
                                 log.Info("get a minidump");
-                                String s = Path.GetFileName(n);
+                                String fileName = Path.GetFileName(dumpPath);
                                 Directory.CreateDirectory(directory + @"\minidump" + @"\");
-                                String d = directory + @"\minidump" + @"\" + s;
-                                String src = n;
+                                String destination = directory + @"\minidump" + @"\" + fileName;
                                 try
                                 {
                                     // An existing copy is overwritten.
-                                    File.Copy(src, d, true);
+                                    File.Copy(dumpPath, destination, true);
                                     log.Info("copy minidump to miniupload");
                                     try
                                     {
                                         // Gives the World SID write access to the copy. Lacking
                                         // the rights to do this is not treated as an error.
-                                        FileSecurity fs = File.GetAccessControl(d);
+                                        FileSecurity fs = File.GetAccessControl(destination);
 
                                         // Get the SID for the World
                                         SecurityIdentifier everybodySid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -154,7 +153,7 @@ namespace Ixledor.Daemon {
                                         fs.AddAccessRule(new FileSystemAccessRule(everybodySid, FileSystemRights.Write, AccessControlType.Allow));
 
                                         // Set the new access settings.
-                                        File.SetAccessControl(d, fs);
+                                        File.SetAccessControl(destination, fs);
                                     }
                                     catch (UnauthorizedAccessException)
                                     {
