@@ -574,7 +574,7 @@ namespace Ixledor.Daemon {
             }
         }
 
-        internal static void RefreshClientStates(ref Boolean expit)
+        internal static void RefreshClientStates(ref Boolean changed)
         {
             DateTime now = DateTime.Now;
             
@@ -651,7 +651,7 @@ namespace Ixledor.Daemon {
                     // at the next connect.
                     FirewallControl.ClearBlockListOf(i.MacString);
                 }
-                expit |= i.state != i.tmpState;
+                changed |= i.state != i.tmpState;
                 i.state = i.tmpState;
 
                 // unset cached data for disconnected clients
