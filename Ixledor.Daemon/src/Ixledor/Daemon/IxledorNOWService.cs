@@ -676,7 +676,6 @@ namespace Ixledor.Daemon {
         {
             try
             {
-                int currentinterface = -1; 
                 string guid = HotspotManager.GetCurrentApGuid();
                 foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
                 {
@@ -688,18 +687,16 @@ namespace Ixledor.Daemon {
                         }
                     }
                 }
-                currentinterface = Ixledor.Library.Network.Adapter.Information.getIndexForGuid(guid);
-                if (currentinterface < 0)
+                int adapterIndex = Ixledor.Library.Network.Adapter.Information.getIndexForGuid(guid);
+                if (adapterIndex < 0)
                 {
                     log.Debug("There is no interface with instance id " + IpAddressPicker.PickIp());
                     return; // cant do much without a valid static interface
                 }
 
-                int AdapterIndex = currentinterface;
-
-                System.IntPtr TcpTablePtr = System.IntPtr.Zero;
+                System.IntPtr tablePtr = System.IntPtr.Zero;
                 // 2 is the IPv4 address family (AF_INET). The table is allocated by the API.
-                int ret = GetIpNetTable2(2, ref TcpTablePtr);
+                int ret = GetIpNetTable2(2, ref tablePtr);
                 if (ret != 0)
                 {
                     log.Debug("GetIpNetTable failure with code " + ret);
@@ -707,19 +704,19 @@ namespace Ixledor.Daemon {
                 }
                 // The first 8 bytes are read as the entry count, and the rows start directly after
                 // them.
-                long numEntries = System.Runtime.InteropServices.Marshal.ReadInt64(TcpTablePtr);
-                System.IntPtr rowPtr = new System.IntPtr(TcpTablePtr.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(long)));
+                long numEntries = System.Runtime.InteropServices.Marshal.ReadInt64(tablePtr);
+                System.IntPtr rowPtr = new System.IntPtr(tablePtr.ToInt64() + System.Runtime.InteropServices.Marshal.SizeOf(typeof(long)));
                 IpNetRow2[] Table = new IpNetRow2[numEntries];
                 for (int i = 0; i < numEntries; ++i)
                     Table[i] = (IpNetRow2)System.Runtime.InteropServices.Marshal.PtrToStructure(new System.IntPtr(rowPtr.ToInt64() + (i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(IpNetRow2)))), typeof(IpNetRow2));
                 // The rows are copied, so the table the API allocated is freed here.
-                FreeMibTable(TcpTablePtr);
+                FreeMibTable(tablePtr);
                 for (int i = 0; i < numEntries; i++)
                 {
                     try
                     {
                         // Only entries on the hotspot adapter's interface index are used.
-                        if ((long)Table[i].InterfaceIndex != AdapterIndex)
+                        if (Table[i].InterfaceIndex != adapterIndex)
                             continue;
 
                         // Only 6-byte hardware addresses are accepted. Reachable and Permanent are
@@ -732,22 +729,22 @@ namespace Ixledor.Daemon {
                         IPAddress mibIpv4FromMibIPNet = null;
                         try
                         {
-                            mibIpv4FromMibIPNet = new IPAddress((long)Table[i].Ipv4Address);
+                            mibIpv4FromMibIPNet = new IPAddress(Table[i].Ipv4Address);
                         }
                         catch (Exception)
                         {
                             continue;
                         }
 
-                        Byte[] byts = new Byte[6];
-                        byts[0] = Table[i].PhysicalAddress[0];
-                        byts[1] = Table[i].PhysicalAddress[1];
-                        byts[2] = Table[i].PhysicalAddress[2];
-                        byts[3] = Table[i].PhysicalAddress[3];
-                        byts[4] = Table[i].PhysicalAddress[4];
-                        byts[5] = Table[i].PhysicalAddress[5];
+                        Byte[] macBytes = new Byte[6];
+                        macBytes[0] = Table[i].PhysicalAddress[0];
+                        macBytes[1] = Table[i].PhysicalAddress[1];
+                        macBytes[2] = Table[i].PhysicalAddress[2];
+                        macBytes[3] = Table[i].PhysicalAddress[3];
+                        macBytes[4] = Table[i].PhysicalAddress[4];
+                        macBytes[5] = Table[i].PhysicalAddress[5];
 
-                        Inssider.MacAddress macAddr = new Inssider.MacAddress(byts);
+                        Inssider.MacAddress macAddr = new Inssider.MacAddress(macBytes);
                         string strMac = macAddr.ToString().ToLower();
                         // skip zero mac and broadcast mac
                         if (strMac.Equals("00:00:00:00:00:00") || strMac.Equals("ff:ff:ff:ff:ff:ff"))
@@ -805,14 +802,12 @@ namespace Ixledor.Daemon {
             {
                 log.Error("Failed to process associated clients", e);
             }
-            return;
         }
 
         private static void processAssociatedClients()
         {
             try
             {
-                int currentinterface = -1;
                 string guid = HotspotManager.GetCurrentApGuid();
                 foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
                 {
@@ -824,14 +819,12 @@ namespace Ixledor.Daemon {
                         }
                     }
                 }
-                currentinterface = Ixledor.Library.Network.Adapter.Information.getIndexForGuid(guid);
-                if (currentinterface < 0)
+                int adapterIndex = Ixledor.Library.Network.Adapter.Information.getIndexForGuid(guid);
+                if (adapterIndex < 0)
                 {
                     log.Debug("There is no interface with instance id " + IpAddressPicker.PickIp());
                     return; // cant do much without a valid static interface
                 }
-
-                int AdapterIndex = currentinterface;
 
                 int size = 0;
                 // The first call passes no buffer and only asks for the size. Any result other
@@ -876,7 +869,7 @@ namespace Ixledor.Daemon {
                         {
                             try
                             {
-                                if ((long)Table[i].InterfaceIndex != AdapterIndex)
+                                if (Table[i].InterfaceIndex != adapterIndex)
                                     continue;
 
                                 // Here an address length of 6 or more is accepted, while the
@@ -892,21 +885,21 @@ namespace Ixledor.Daemon {
                                 IPAddress mibIpv4FromMibIPNet = null;
                                 try
                                 {
-                                    mibIpv4FromMibIPNet = new IPAddress((long)Table[i].Ipv4Address);
+                                    mibIpv4FromMibIPNet = new IPAddress(Table[i].Ipv4Address);
                                 }
                                 catch (Exception) {
                                     continue;
                                 }
 
-                                Byte[] byts = new Byte[6];
-                                byts[0] = Table[i].MacByte0;
-                                byts[1] = Table[i].MacByte1;
-                                byts[2] = Table[i].MacByte2;
-                                byts[3] = Table[i].MacByte3;
-                                byts[4] = Table[i].MacByte4;
-                                byts[5] = Table[i].MacByte5;
+                                Byte[] macBytes = new Byte[6];
+                                macBytes[0] = Table[i].MacByte0;
+                                macBytes[1] = Table[i].MacByte1;
+                                macBytes[2] = Table[i].MacByte2;
+                                macBytes[3] = Table[i].MacByte3;
+                                macBytes[4] = Table[i].MacByte4;
+                                macBytes[5] = Table[i].MacByte5;
 
-                                Inssider.MacAddress macAddr = new Inssider.MacAddress(byts);
+                                Inssider.MacAddress macAddr = new Inssider.MacAddress(macBytes);
                                 string strMac = macAddr.ToString().ToLower();
                                 // skip zero mac and broadcast mac
                                 if (strMac.Equals("00:00:00:00:00:00") || strMac.Equals("ff:ff:ff:ff:ff:ff"))
@@ -973,7 +966,6 @@ namespace Ixledor.Daemon {
             {
                 log.Error("Failed to process associated clients", e);
             }
-            return;
         }
 
         private static void processAssociatedClients_old()
