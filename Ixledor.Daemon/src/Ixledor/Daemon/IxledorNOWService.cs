@@ -983,9 +983,9 @@ namespace Ixledor.Daemon {
 
             try
             {
-                byte[] b = new byte[1]; // send to a totally arbitrary port (9), for which there probably isn't a machine
+                byte[] probe = new byte[1]; // send to a totally arbitrary port (9), for which there probably isn't a machine
 
-                UdpClient cl = new UdpClient();
+                UdpClient udp = new UdpClient();
                 foreach (IxledorNOWClientData i in ClientServices.GetClientList())
                 {
 
@@ -1018,10 +1018,10 @@ namespace Ixledor.Daemon {
                     // sent to port 9. Only the send matters; no reply is expected.
                     if (i.tmpState == ClientState.Connected && !string.IsNullOrEmpty(i.IP))
                     {
-                        cl.Send(b, b.Length, i.IP, 9);
+                        udp.Send(probe, probe.Length, i.IP, 9);
                     }
                 }
-                cl.Close();
+                udp.Close();
             }
             catch (Exception e)
             {
