@@ -1176,11 +1176,11 @@ namespace Ixledor.Daemon {
                     return result;
                 }
             }
-            ActionResult a                          = Stop();
+            Stop();
             ConfigurationInitiatedFromService       = true;
-            a                                       = StartWith(options);
+            ActionResult startResult                = StartWith(options);
             EventTracker.TrackEvent("HandlerEvent", "DaemonWithHandler", options.currentAPMode.mode.ToString() + "-" + options.currentAPMode.enc.ToString());
-            return a;
+            return startResult;
         }
 
         public static ActionResult StartWith(HotspotSettings options)
