@@ -1517,20 +1517,20 @@ namespace Ixledor.Daemon {
 
         internal static InterfaceData GetNamedProviderInterface()
         {
-            InterfaceData q = ProviderInterface;
-            if (q != null)
+            InterfaceData provider = ProviderInterface;
+            if (provider != null)
             {
                 // Applies only when GetState last found exactly one wireless interface.
                 if (just_one_wifi)
                 {
-                    if (q.Type == InterfaceType.Wifi)
+                    if (provider.Type == InterfaceType.Wifi)
                     {
                         // This changes the shared provider object itself, not a copy.
-                        q.Name = WIFI;
+                        provider.Name = WIFI;
                     }
                 }
             }
-            return q;
+            return provider;
         }
 
         internal static long GetLastStartTicks()
@@ -1665,7 +1665,7 @@ namespace Ixledor.Daemon {
         {
             try
             {
-                int networks = 0;
+                int wifiCount = 0;
                 ixledorState.interfaceList = InterfaceReporter.LogInterfaces();
                 int wifiIndex = -1;
                 int currentIndex = -1;
@@ -1675,12 +1675,12 @@ namespace Ixledor.Daemon {
                     if (i.Type == InterfaceType.Wifi)
                     {
                         wifiIndex = currentIndex;
-                        ++networks;
+                        ++wifiCount;
                     }
                 }
                 // The name is replaced with WIFI only when there is exactly one wireless
                 // interface. GetNamedProviderInterface uses the flag set here.
-                if (networks == 1)
+                if (wifiCount == 1)
                 {
                     just_one_wifi = true;
                     ixledorState.interfaceList[wifiIndex].Name = WIFI;
