@@ -1099,8 +1099,7 @@ namespace Ixledor.Daemon {
                 // Only connected networks in the Public category are changed to Private. Errors
                 // are ignored, because this is called during status detection.
                 NetworkListManager mgr = new NetworkListManagerClass();
-                INetworkListManager nlm = mgr;
-                foreach (INetworkConnection conn in nlm.GetNetworkConnections())
+                foreach (INetworkConnection conn in mgr.GetNetworkConnections())
                 {
                     if (Comparators.CompareGuidStrings(conn.GetAdapterId().ToString(), guid) && conn.GetNetwork().IsConnected
                         && conn.GetNetwork().GetCategory() == NLM_NETWORK_CATEGORY.NLM_NETWORK_CATEGORY_PUBLIC)
@@ -1914,15 +1913,15 @@ namespace Ixledor.Daemon {
             try
             {
                 NetSharingManager manager = new NetSharingManagerClass();
-                foreach (INetConnection connection in ((INetSharingManager)manager).EnumEveryConnection)
+                foreach (INetConnection connection in manager.EnumEveryConnection)
                 {
-                    INetSharingConfiguration sharingConfiguration = ((INetSharingManager)manager).get_INetSharingConfigurationForINetConnection(connection);
+                    INetSharingConfiguration sharingConfiguration = manager.get_INetSharingConfigurationForINetConnection(connection);
                     // Removes Windows connection sharing that already uses the hotspot adapter as
                     // its private side. Only connections whose GUID matches currentAPGuid are
                     // changed.
                     if (sharingConfiguration.SharingEnabled && sharingConfiguration.SharingConnectionType == tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PRIVATE)
                     {
-                        INetConnectionProps props = ((INetSharingManager)manager).get_NetConnectionProps(connection);
+                        INetConnectionProps props = manager.get_NetConnectionProps(connection);
                         if (Comparators.CompareGuidStrings(props.Guid, settingsContext.Settings.currentAPGuid))
                         {
                             log.Debug("Disabling connection sharing on the hotspot adapter");
