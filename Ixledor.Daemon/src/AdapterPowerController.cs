@@ -21,24 +21,23 @@ internal sealed class AdapterPowerController
     /// <summary>
     /// Sets the adapter power management setting of the given interface.
     /// </summary>
-    /// <param name="power_state"></param>
-    internal static void EnableAdapterPowerSaving(string power_state)
+    /// <param name="interfaceGuid"></param>
+    internal static void EnableAdapterPowerSaving(string interfaceGuid)
     {
-        SetAdapterPowerSaving(power_state, true);
+        SetAdapterPowerSaving(interfaceGuid, true);
     }
 
-    internal static void SetAdapterPowerSaving(string power_state, bool stateValue)
+    internal static void SetAdapterPowerSaving(string interfaceGuid, bool stateValue)
     {
         try
         {
             Log.Debug("updating registry - power saving state");
 
-            bool powerSaving = stateValue;
             var iface_guids = new System.Collections.Generic.List<string>();
             // The argument is used as an interface GUID, so exactly one adapter is targeted per
             // call.
-            iface_guids.Add(power_state);
-            SetPowerSaving(powerSaving, iface_guids);
+            iface_guids.Add(interfaceGuid);
+            SetPowerSaving(stateValue, iface_guids);
         }
         catch (Exception ex)
         {
@@ -75,7 +74,7 @@ internal sealed class AdapterPowerController
         catch (Exception) { }
     }
 
-    private static void SetPowerSaving(bool setOff, System.Collections.Generic.List<string> iface_guids)
+    private static void SetPowerSaving(bool powerManagementSupported, System.Collections.Generic.List<string> iface_guids)
     {
         try
         {
@@ -90,14 +89,14 @@ internal sealed class AdapterPowerController
                     try
                     {
                         Microsoft.Win32.RegistryKey instance = instances.OpenSubKey(subkey_name);
-                        string instance_desc = (string)instance.GetValue("NetCfgInstanceId");
-                        string instance_driver = (string)instance.GetValue("DriverDesc");
+                        string instanceId = (string)instance.GetValue("NetCfgInstanceId");
+                        string driverDesc = (string)instance.GetValue("DriverDesc");
 
-                        if (!string.IsNullOrEmpty(instance_desc) && !string.IsNullOrEmpty(instance_driver))
+                        if (!string.IsNullOrEmpty(instanceId) && !string.IsNullOrEmpty(driverDesc))
                         {
                             foreach (string iface_guid in iface_guids)
                             {
-                                if (Ixledor.Library.Comparators.CompareGuidStrings(iface_guid, instance_desc))
+                                if (Ixledor.Library.Comparators.CompareGuidStrings(iface_guid, instanceId))
                                 {
                                     ManagementClass objMC = new ManagementClass("Win32_NetworkAdapterConfiguration");
                                     objMC.Scope.Path = new ManagementPath("root\\CIMV2");
@@ -108,15 +107,15 @@ internal sealed class AdapterPowerController
                                         {
                                             // Matching is a case-insensitive prefix test of
                                             // SettingID, the adapter GUID, against the instance id.
-                                            if (((string)o["SettingID"]).ToLower().StartsWith(instance_desc.ToLower()))
+                                            if (((string)o["SettingID"]).ToLower().StartsWith(instanceId.ToLower()))
                                             {
                                                 Log.Debug("instance found: " + o["PowerManagementSupported"]);
                                                 // Put is called only when the value differs, which
                                                 // avoids needless WMI writes.
-                                                if (((bool)o["PowerManagementSupported"]) != setOff)
+                                                if (((bool)o["PowerManagementSupported"]) != powerManagementSupported)
                                                 {
-                                                    Log.Debug("instance needs updating to " + setOff);
-                                                    o.SetPropertyValue("PowerManagementSupported", setOff);
+                                                    Log.Debug("instance needs updating to " + powerManagementSupported);
+                                                    o.SetPropertyValue("PowerManagementSupported", powerManagementSupported);
                                                     o.Put();
                                                     Log.Debug("instance updated to power management supported of " + o["PowerManagementSupported"]);
                                                 }
