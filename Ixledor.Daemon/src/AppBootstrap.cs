@@ -13,7 +13,7 @@ internal sealed partial class AppBootstrap
     protected static ServiceHost ServiceHost;
 
     [DllImport("dbghelp.dll")]
-    public static extern Boolean MiniDumpWriteDump(IntPtr hFile, Int32 dwPID, IntPtr DS, int eDF, IntPtr Aex, IntPtr CallBackP, IntPtr Reserved);
+    public static extern Boolean MiniDumpWriteDump(IntPtr hProcess, Int32 processId, IntPtr hFile, int dumpType, IntPtr exceptionParam, IntPtr userStreamParam, IntPtr callbackParam);
 
     public AppBootstrap()
     {
