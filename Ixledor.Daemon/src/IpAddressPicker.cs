@@ -397,17 +397,13 @@ internal sealed class IpAddressPicker
         return res;
     }
 
-    internal static ActionResult SetStaticRange(string str)
+    internal static ActionResult SetStaticRange(string range)
     {
-        ActionResult res = new ActionResult();
-        res.err.errorCode = 0;
-        res.res = true;
-        // This overwrites the defaults set above. The static range is stored only if validation
-        // succeeds, and otherwise stays unchanged.
-        res = ValidateStaticRange(str);
+        // The static range is stored only if validation succeeds, and otherwise stays unchanged.
+        ActionResult res = ValidateStaticRange(range);
         if (res.res)
         {
-            info.staticRange = str;
+            info.staticRange = range;
         }
         return res;
     }
