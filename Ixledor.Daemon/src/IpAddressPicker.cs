@@ -87,8 +87,8 @@ internal sealed class IpAddressPicker
     {
         // The result status is discarded. Callers that need to know whether choosing failed should
         // use ChooseHotspotIP.
-        ActionResult A = new ActionResult();
-        return ChooseHotspotIP(false, out A);
+        ActionResult res;
+        return ChooseHotspotIP(false, out res);
     }
 
     public static string ChooseHotspotIP(bool ignoreLastUsedAddress, out ActionResult res)
