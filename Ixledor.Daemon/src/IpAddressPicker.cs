@@ -111,9 +111,9 @@ internal sealed class IpAddressPicker
         DateTime now = DateTime.Now;
 
         // load ip ranges that we know about in the past
-        loadNetworkPrioritiesRegReg("DNSSuffix");
-        loadNetworkPrioritiesRegReg("LocalMappedNetworkName");
-        loadNetworkPrioritiesRegReg("LocalOpenNetworkName");
+        loadNetworkPriorityFromRegistry("DNSSuffix");
+        loadNetworkPriorityFromRegistry("LocalMappedNetworkName");
+        loadNetworkPriorityFromRegistry("LocalOpenNetworkName");
 
         // now, load all of windows' current ip ranges
         try
@@ -223,7 +223,7 @@ internal sealed class IpAddressPicker
     /// Tries to read temporary ip ranges from the registry.  This also means adding
     /// them to the list of ip ranges to avoid
     /// </summary>
-    private static void loadNetworkPrioritiesRegReg(string name)
+    private static void loadNetworkPriorityFromRegistry(string name)
     {
         try
         {
