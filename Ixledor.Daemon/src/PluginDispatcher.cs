@@ -14,7 +14,7 @@ internal sealed class PluginDispatcher
     /// <returns></returns>
     internal static PluggableAdapter copyData(InterfaceData source)
     {
-        // iface may be null when no interface matches the internet GUID, and the field reads below
+        // source may be null when no interface matches the internet GUID, and the field reads below
         // would then throw. Every caller reaches this inside a try block.
         PluggableAdapter result = new PluggableAdapter();
         result.Name = source.Name;
