@@ -2,7 +2,7 @@ using Ixledor.Daemon;
 
 internal sealed partial class MaintenanceScheduler
 {
-    private sealed partial class UpdateCheckState
+    private sealed partial class DhcpCheckState
     {
         /// <summary>
         /// Bridged (ETHER) sharing cannot run on an adapter that is on a DHCP network: stop it.

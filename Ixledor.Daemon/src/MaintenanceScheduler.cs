@@ -476,7 +476,7 @@ internal sealed partial class MaintenanceScheduler
         wlanClient.Dispose();
     }
     /// <summary>
-    /// This starts a background worker from UpdateCheckState at most once per interval. The
+    /// This starts a background worker from DhcpCheckState at most once per interval. The
     /// interval defaults to 10080 minutes and can be overridden by the "checkForOnDHCP" setting.
     /// </summary>
     private static void checkForOnDHCP()
@@ -486,7 +486,7 @@ internal sealed partial class MaintenanceScheduler
 
         System.Threading.ThreadStart workerStart = null;
 
-        UpdateCheckState state = new UpdateCheckState();
+        DhcpCheckState state = new DhcpCheckState();
         state.IntervalMinutes = 10080;
 
         value = Ixledor.SettingsRepository.Controller.Instance.Get("BrimeRaaemon", "checkForOnDHCP"); // may beNULL if missing.
@@ -559,7 +559,7 @@ internal sealed partial class MaintenanceScheduler
         }
     }
 
-    private sealed partial class UpdateCheckState
+    private sealed partial class DhcpCheckState
     {
         public int IntervalMinutes;
     }
