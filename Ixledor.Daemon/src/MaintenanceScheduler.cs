@@ -195,11 +195,11 @@ internal sealed partial class MaintenanceScheduler
                             if (doClientUpdate)
                             {
                                 //process client list
-                                bool clientsAdded = false;
-                                // RefreshClientStates can set clientsAdded to true; the flag then
+                                bool clientListChanged = false;
+                                // RefreshClientStates can set clientListChanged to true; the flag then
                                 // stays true if clients are removed or the configuration has
                                 // changed.
-                                IxledorNOWService.RefreshClientStates(ref clientsAdded);
+                                IxledorNOWService.RefreshClientStates(ref clientListChanged);
 
                                 //update client details
                                 DnsHijackMonitor.UpdateClientDetails(Ixledor.Daemon.ClientServices.GetClientList());
@@ -207,14 +207,14 @@ internal sealed partial class MaintenanceScheduler
                                 //if clients were removed, mark the list as changed
                                 if (Ixledor.Daemon.ClientServices.shrinkClientList())
                                 {
-                                    clientsAdded = true;
+                                    clientListChanged = true;
                                     // Note that we removed some clients.
                                 }
 
                                 //if Configuration Changed
                                 if (IxledorNOWService.changedConfiguration)
                                 {
-                                    clientsAdded = true;
+                                    clientListChanged = true;
                                     // Note that the configuration has changed.
                                 }
                                 // The flag is cleared on every client-update pass, even when
@@ -223,7 +223,7 @@ internal sealed partial class MaintenanceScheduler
 
                                 // Settings are written only when the client list or configuration
                                 // actually changed, which avoids a disk write every 10 seconds.
-                                if (clientsAdded)
+                                if (clientListChanged)
                                 {
                                     SettingsPersistence.SaveSettings();
                                 }
