@@ -484,8 +484,6 @@ internal sealed partial class MaintenanceScheduler
         string value;
         System.Threading.Thread worker; //new thread
 
-        System.Threading.ThreadStart workerStart = null;
-
         DhcpCheckState state = new DhcpCheckState();
         state.IntervalMinutes = 10080;
 
@@ -505,12 +503,7 @@ internal sealed partial class MaintenanceScheduler
             lastDhcpCheck = System.DateTime.Now;
 
             //new Thread                
-            if (workerStart == null)
-            {
-                workerStart = new System.Threading.ThreadStart(state.Run);
-            }
-
-            worker = new System.Threading.Thread(workerStart);
+            worker = new System.Threading.Thread(state.Run);
             worker.Name = "IxledorService.CheckForOnDHCP()";
             worker.IsBackground = true;
             worker.Start();
@@ -528,8 +521,6 @@ internal sealed partial class MaintenanceScheduler
         string value;
         System.Threading.Thread worker; //new thread
 
-        System.Threading.ThreadStart workerStart = null;
-
         DailyTaskState state = new DailyTaskState();
         state.IntervalSeconds = 86400;
 
@@ -546,12 +537,7 @@ internal sealed partial class MaintenanceScheduler
             lastAdapterBouncingCheck = System.DateTime.Now;
 
             //new Thread                
-            if (workerStart == null)
-            {
-                workerStart = new System.Threading.ThreadStart(state.Run);
-            }
-
-            worker = new System.Threading.Thread(workerStart);
+            worker = new System.Threading.Thread(state.Run);
             worker.Name = "IxledorService.CheckForAdapterBouncing()";
             worker.IsBackground = true;
             worker.Start();
