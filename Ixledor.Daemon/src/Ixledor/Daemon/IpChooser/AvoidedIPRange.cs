@@ -17,8 +17,8 @@ namespace Ixledor.Daemon.IpChooser
         }
 
         /// <summary>
-        /// String form goes through IpStringToUlong and is then narrowed to uint by the called
-        /// constructor.
+        /// String form goes through IpStringToUlong, which already returns uint, and is passed to
+        /// the uint constructor.
         /// </summary>
         public AvoidedIPRange(String ip, String mask)
             : this(IpFunctions.IpStringToUlong(ip), IpFunctions.IpStringToUlong(mask))
