@@ -28,7 +28,7 @@ internal sealed class InterfaceReporter
     /// </summary>
     public static Daemon.InterfaceData[] LogInterfaces()
     {
-        List<Daemon.InterfaceData> dList = BuildInterfaceList();
+        List<Daemon.InterfaceData> interfaces = BuildInterfaceList();
 
         // A failure to query the hosted network is logged only; the list is then returned with
         // that adapter still in it.
@@ -40,15 +40,15 @@ internal sealed class InterfaceReporter
             {
                 string guid = HostedNetworkControl.GetHostedNetworkDeviceId();
 
-                foreach (Daemon.InterfaceData dat in dList)
+                foreach (Daemon.InterfaceData dat in interfaces)
                 {
                     // GUIDs are matched through the comparator instead of string equality, because
                     // the two sources can format the same GUID differently.
                     if (Library.Comparators.CompareGuidStrings(dat.Guid, guid))
                     {
-                        // Removing while enumerating dList is only allowed because the loop breaks
+                        // Removing while enumerating interfaces is only allowed because the loop breaks
                         // at once; continuing after Remove would make the enumerator throw.
-                        dList.Remove(dat);
+                        interfaces.Remove(dat);
                         break;
                     }
                 }
@@ -64,7 +64,7 @@ internal sealed class InterfaceReporter
         logger.Info(Language.Strings.GetString("Active_Interfaces_Titles"));
         // Each adapter is written as several log lines, one for each field, so one adapter's
         // details are easy to read as a block.
-        foreach (var connection in dList)
+        foreach (var connection in interfaces)
         {
             logger.Info(Language.Strings.GetString("Hash") + connection.Name);
             logger.Info(Language.Strings.GetString("Hash_Yet_Again") + connection.Guid);
@@ -121,7 +121,7 @@ internal sealed class InterfaceReporter
         }
         // The section header is logged again as a closing marker around the adapter dump.
         logger.Info(Language.Strings.GetString("Active_Interfaces"));
-        return dList.ToArray();
+        return interfaces.ToArray();
     }
 
     /// <summary>
@@ -131,17 +131,17 @@ internal sealed class InterfaceReporter
     /// </summary>
     public static List<Daemon.InterfaceData> BuildInterfaceList()
     {
-        List<NAT.Interfaces.InterfaceData> lst = NAT.Interfaces.GetInterfaceList();
+        List<NAT.Interfaces.InterfaceData> natInterfaces = NAT.Interfaces.GetInterfaceList();
 
         //recast to the daemon interface
-        List<Daemon.InterfaceData> dd = new List<Daemon.InterfaceData>();
-        foreach(NAT.Interfaces.InterfaceData iD in lst)
+        List<Daemon.InterfaceData> interfaces = new List<Daemon.InterfaceData>();
+        foreach(NAT.Interfaces.InterfaceData natInterface in natInterfaces)
         {
-            dd.Add(Daemon.InterfaceData.FromBase(iD));
+            interfaces.Add(Daemon.InterfaceData.FromBase(natInterface));
         }
 
         //check
-        foreach (Daemon.InterfaceData dat in dd.ToArray())
+        foreach (Daemon.InterfaceData dat in interfaces.ToArray())
         {
             // Every adapter starts with WarnNoInternet set and no sharing modes; only wired and
             // wireless adapters get modes below.
@@ -242,7 +242,7 @@ internal sealed class InterfaceReporter
         }
 
         //update the extra data
-        foreach (Daemon.InterfaceData dat in dd.ToArray())
+        foreach (Daemon.InterfaceData dat in interfaces.ToArray())
         {
             // This pass replaces rii on every system adapter, so restriction flags from an earlier
             // build are never carried over.
@@ -262,7 +262,7 @@ internal sealed class InterfaceReporter
         //  dialer
         try
         {
-            foreach (Plugin.AvailablePlugin aavailablePlugin in PluginHost.GetInstance().GetDialerPlugins())
+            foreach (Plugin.AvailablePlugin availablePlugin in PluginHost.GetInstance().GetDialerPlugins())
             {
                 // Each plugin has its own try, so a plugin that throws loses only its remaining
                 // adapters and does not stop the others.
@@ -270,10 +270,10 @@ internal sealed class InterfaceReporter
                 {
                     // If the plugin instance does not implement the interface, the cast gives null
                     // and the call throws into the per-plugin catch.
-                    foreach (Plugin.PluggableAdapter pluggableAdapter in (aavailablePlugin.Instance as Plugin.IDialerPlugin).GetAdapters())
+                    foreach (Plugin.PluggableAdapter pluggableAdapter in (availablePlugin.Instance as Plugin.IDialerPlugin).GetAdapters())
                     {
                         bool exists = false;
-                        foreach (Daemon.InterfaceData data in dd.ToArray())
+                        foreach (Daemon.InterfaceData data in interfaces.ToArray())
                         {
                             if (Library.Comparators.CompareGuidStrings(data.Guid, pluggableAdapter.GUID))
                             {
@@ -338,7 +338,7 @@ internal sealed class InterfaceReporter
                                         if (Library.Comparators.CompareGuidStrings(data.Guid, guid))
                                         {
                                             //Remove the interface and break
-                                            dd.Remove(data);
+                                            interfaces.Remove(data);
                                             break;
                                         }
                                     }
@@ -389,7 +389,7 @@ internal sealed class InterfaceReporter
                                 newData.ExtraData.rii.Restricted = true;
                             }
 
-                            dd.Add(newData);
+                            interfaces.Add(newData);
                         }
                     }
                 }
@@ -410,16 +410,16 @@ internal sealed class InterfaceReporter
 
         try
         {
-            foreach (Plugin.AvailablePlugin aavailablePlugin in PluginHost.GetInstance().GetShareablePlugins())
+            foreach (Plugin.AvailablePlugin availablePlugin in PluginHost.GetInstance().GetShareablePlugins())
             {
                 try
                 {
                     // Runs after the dialer pass, so a shareable plugin adapter can also match an
                     // entry that a dialer plugin added or updated.
-                    foreach (Plugin.PluggableAdapter pluggableAdapter in (aavailablePlugin.Instance as Plugin.IShareablePlugin).GetAdapters())
+                    foreach (Plugin.PluggableAdapter pluggableAdapter in (availablePlugin.Instance as Plugin.IShareablePlugin).GetAdapters())
                     {
                         bool exists = false;
-                        foreach (Daemon.InterfaceData data in dd.ToArray())
+                        foreach (Daemon.InterfaceData data in interfaces.ToArray())
                         {
                             if (Library.Comparators.CompareGuidStrings(data.Guid, pluggableAdapter.GUID))
                             {
@@ -479,7 +479,7 @@ internal sealed class InterfaceReporter
                                         if (Library.Comparators.CompareGuidStrings(data.Guid, guid))
                                         {
                                             //Remove the interface and break
-                                            dd.Remove(data);
+                                            interfaces.Remove(data);
                                             break;
                                         }
                                     }
@@ -528,7 +528,7 @@ internal sealed class InterfaceReporter
                                 newData.ExtraData.rii.Restricted = true;
                             }
 
-                            dd.Add(newData);
+                            interfaces.Add(newData);
                         }
                     }
                 }
@@ -544,7 +544,7 @@ internal sealed class InterfaceReporter
         }
 
         //return our list!
-        return dd;
+        return interfaces;
     }
 
     /// <summary>
@@ -556,9 +556,9 @@ internal sealed class InterfaceReporter
         try
         {
             logger.Debug(Language.Strings.GetString("Starting_NAT_Service"));
-            string testSetting = HotspotManager.GetCurrentApGuid();
+            string apGuid = HotspotManager.GetCurrentApGuid();
             // No AP GUID means setup is not finished; NAT is not touched at all in that case.
-            if (String.IsNullOrEmpty(testSetting))
+            if (String.IsNullOrEmpty(apGuid))
             {
                 //make sure the user has actually set up stuff before we attempt to do anything
                 return false;
@@ -570,11 +570,11 @@ internal sealed class InterfaceReporter
             // The DHCP server offset comes from DnsHijackMonitor.ConfigRevision and has to be set
             // before client NAT is enabled.
             Ixledor.NAT.DhcpControl.SetServerOffset((int)DnsHijackMonitor.ConfigRevision);
-            logger.Debug(Language.Strings.GetString("Starting_Driver_Control_Center") + cndState.data.internet + Language.Strings.GetString("Starting_Driver_Control_Center_2") + cndState.data.internetGuid + Language.Strings.GetString("Starting_Driver_Control_Center_3") + testSetting + Language.Strings.GetString("Load_Limiter_Offset_From_Settings_2"));
+            logger.Debug(Language.Strings.GetString("Starting_Driver_Control_Center") + cndState.data.internet + Language.Strings.GetString("Starting_Driver_Control_Center_2") + cndState.data.internetGuid + Language.Strings.GetString("Starting_Driver_Control_Center_3") + apGuid + Language.Strings.GetString("Load_Limiter_Offset_From_Settings_2"));
             //yay! we have an external device setting!  start up the DCC..
             Ixledor.NAT.NatControl.SetGatewayInterface(cndState.data.internetGuid);
             Ixledor.NAT.NatControl.ClearClientInterface();
-            Ixledor.NAT.NatControl.AddClientInterface(testSetting);
+            Ixledor.NAT.NatControl.AddClientInterface(apGuid);
             Ixledor.NAT.NatControl.EnableClientNat();
         }
         catch (Exception ex)
