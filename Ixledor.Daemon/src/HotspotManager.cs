@@ -41,25 +41,25 @@ internal sealed partial class HotspotManager
 	{
 		// Stays empty for any mode other than the three handled below, so callers must treat an
 		// empty result as "no access point".
-		string s = string.Empty;
+		string guid = string.Empty;
 
 		HotspotSettings settings = IxledorNOWService.GetSettings();
 
 		if(settings.currentAPMode.mode==SharingType.ADHOC)
 		{
-		    s = settings.currentAPGuid;
+		    guid = settings.currentAPGuid;
 		}
 		else if(settings.currentAPMode.mode==SharingType.AP)
 		{
 		   // In hosted network mode the device comes from the hosted network itself rather than
 		   // from the saved settings, so the saved GUID is ignored here.
-		   s = HostedNetworkControl.GetHostedNetworkDeviceId();
+		   guid = HostedNetworkControl.GetHostedNetworkDeviceId();
 		}
 		else if(settings.currentAPMode.mode==SharingType.ETHER)
 		{
-		    s = settings.currentAPGuid;
+		    guid = settings.currentAPGuid;
 		}
-        return s;
+        return guid;
 	}
 
 	//-------------------------------------------------------------------------------------------
@@ -93,7 +93,7 @@ internal sealed partial class HotspotManager
                 string s = string.Empty;
                 // With both flags set the combined command is chosen; with neither set, s stays
                 // empty and the command runs with no sharing option.
-                if(first && second != false)
+                if(first && second)
                 {
                    s = StringLookup.tg(-1355926246);
                 }
@@ -212,8 +212,8 @@ internal sealed partial class HotspotManager
 		        wc = new WlanClient();
 			
 		        // Check that there are WLAN interfaces
-		        WlanClient.WlanInterface[] wanifaces = wc.Interfaces;
-		        if (wanifaces == null || wanifaces.Length == 0)
+		        WlanClient.WlanInterface[] wlanInterfaces = wc.Interfaces;
+		        if (wlanInterfaces == null || wlanInterfaces.Length == 0)
 		        {
 			        Logger.Debug(StringLookup.tg(-1355928687));
 			        
@@ -225,7 +225,7 @@ internal sealed partial class HotspotManager
 			
 		        // Only the interface whose GUID matches the saved one is configured, and the
 		        // method returns from inside the loop on that first match.
-		        foreach (WlanClient.WlanInterface wi in wanifaces)
+		        foreach (WlanClient.WlanInterface wi in wlanInterfaces)
 		        {		    
 				    if(Comparators.CompareGuidStrings(wi.InterfaceGuid.ToString(),settings.currentAPGuid))
 				    {
@@ -533,8 +533,8 @@ internal sealed partial class HotspotManager
             {
                 wc = new WlanClient();
     		
-                WlanClient.WlanInterface[] wanifaces = wc.Interfaces;
-                foreach (WlanClient.WlanInterface wi in wanifaces)
+                WlanClient.WlanInterface[] wlanInterfaces = wc.Interfaces;
+                foreach (WlanClient.WlanInterface wi in wlanInterfaces)
                 {
 				    if(Comparators.CompareGuidStrings(wi.InterfaceGuid.ToString(),settings.currentAPGuid))
 				    {
@@ -644,10 +644,10 @@ internal sealed partial class HotspotManager
 			    if(wi.CurrentConnection.wlanAssociationAttributes.dot11BssType == 
                     Wlan.Dot11BssType.Independent)
 			    {
-			        string a = wi.CurrentConnection.profileName;
-				    string b = IxledorNOWService.internalWifiName;
+			        string profileName = wi.CurrentConnection.profileName;
+				    string internalName = IxledorNOWService.internalWifiName;
 
-				    if(b.Equals(a))
+				    if(internalName.Equals(profileName))
 				    {
 					    return true;
 				    }
@@ -660,20 +660,20 @@ internal sealed partial class HotspotManager
         // Check if the ad hoc network was formed with our BSSID
     	if (wi.InterfaceState == Wlan.WlanInterfaceState.AdHocNetworkFormed)
     	{
-			byte[] a = wi.CurrentConnection.wlanAssociationAttributes.dot11Bssid;
+			byte[] currentBssid = wi.CurrentConnection.wlanAssociationAttributes.dot11Bssid;
 			// The BSSID is rebuilt from the current settings, so a settings change made after
 			// starting makes this comparison fail.
-			byte[] c = getBssid(IxledorNOWService.GetSettings(),wi);
-			if (a != null && c != null)
+			byte[] expectedBssid = getBssid(IxledorNOWService.GetSettings(),wi);
+			if (currentBssid != null && expectedBssid != null)
 			{
 				bool equals = true;
 				int i = 0;
 
-				if (a.Length == c.Length)
+				if (currentBssid.Length == expectedBssid.Length)
 				{
-					for (i = 0; i < a.Length; i++)
+					for (i = 0; i < currentBssid.Length; i++)
 					{
-						if (a[i] != c[i])
+						if (currentBssid[i] != expectedBssid[i])
 						{
 							equals = false;
 							break;
