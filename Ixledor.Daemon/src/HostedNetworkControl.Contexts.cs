@@ -33,7 +33,7 @@ internal sealed partial class HostedNetworkControl
         }
     }
 
-    private sealed partial class StopWaitState
+    private sealed partial class VerifyWaitState
     {
         /// <summary>
         /// Waits (at most DriverWaitTimeout seconds) until the hosted network is no longer

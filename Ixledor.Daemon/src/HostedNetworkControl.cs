@@ -786,7 +786,7 @@ internal sealed partial class HostedNetworkControl
         /// here to verify the OS considers the driver ok.
         try
         {
-            StopWaitState verify = new StopWaitState();
+            VerifyWaitState verify = new VerifyWaitState();
             verify.Context = context;
             Logger.Debug("ERROR 3:  Attempting to verify the OS driver state");
 
@@ -829,7 +829,7 @@ internal sealed partial class HostedNetworkControl
         public bool Found;
     }
 
-    private sealed partial class StopWaitState
+    private sealed partial class VerifyWaitState
     {
         public StartContext Context;
         public bool Completed;
