@@ -109,8 +109,7 @@ internal sealed partial class HostedNetworkControl
     private sealed partial class ConfigureContext
     {
         /// <summary>
-        /// Nothing in the code says what an adapter needs here, so this only records the adapters
-        /// that have a connection.
+        /// Logs the adapters that have a connection; no adapter is changed.
         /// </summary>
         public void ConfigureAdapters()
         {
