@@ -133,8 +133,8 @@ internal sealed class TcpRemotingChannel : BaseChannelWithProperties, IChannelRe
 
         this.sinkProvider = sinkProvider;
 
-        string[] allowedProperties = new string[] { BuildChannelUri() };
-        this.channelData = new ChannelDataStore(allowedProperties);
+        string[] channelUris = new string[] { BuildChannelUri() };
+        this.channelData = new ChannelDataStore(channelUris);
 
         if (this.sinkProvider == null) {
             this.sinkProvider = new SdlChannelSinkProvider();
@@ -183,8 +183,8 @@ internal sealed class TcpRemotingChannel : BaseChannelWithProperties, IChannelRe
         if (this.port == 0) {
             this.port = ((IPEndPoint)this.listener.LocalEndpoint).Port;
 
-            string[] allowedProperties = new string[] { BuildChannelUri() };
-            channelData.ChannelUris = allowedProperties;
+            string[] channelUris = new string[] { BuildChannelUri() };
+            channelData.ChannelUris = channelUris;
         }
 
         if (this.listenerThread == null) {
@@ -256,14 +256,14 @@ internal sealed class TcpRemotingChannel : BaseChannelWithProperties, IChannelRe
     public String ChannelScheme { get { return StringLookup.tg(-1355932795); } }
 
     public Boolean WantsToListen { get { return this.wantsToListen; } }
-    public void SetWantsToListen(Boolean x1) {
-        this.wantsToListen = x1;
+    public void SetWantsToListen(Boolean value) {
+        this.wantsToListen = value;
     }
 
     public IServerChannelSink ChannelSinkChain { get { return this.serverSink.NextChannelSink; } }
     public void AddHookChannelUri(String channelUri) {
-        string[] allowedProperties = new string[] { channelUri };
-        this.channelData.ChannelUris = allowedProperties;
+        string[] channelUris = new string[] { channelUri };
+        this.channelData.ChannelUris = channelUris;
 
         this.wantsToListen = false;
     }
