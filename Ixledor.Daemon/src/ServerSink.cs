@@ -19,12 +19,12 @@ internal sealed class ServerSink : IChannelSinkBase, IServerChannelSink
     internal void ProcessRequest(ClientConnection connection, Stream requestStream, ITransportHeaders requestHeaders) {
         ITransportHeaders rspHeaders;
         Stream rspStream;
-        Boolean oneWay = false;
+        Boolean processed = false;
 
         try {
             ServerProcessing processing = ProcessInbound(requestStream, requestHeaders, out rspStream, out rspHeaders);
 
-            oneWay = true;
+            processed = true;
 
             switch (processing) {
                 case ServerProcessing.Complete:
@@ -35,7 +35,7 @@ internal sealed class ServerSink : IChannelSinkBase, IServerChannelSink
                     break;
             }
         } catch (Exception) {
-            if (!oneWay) {
+            if (!processed) {
                 try {
                     ResponseWriter.WriteResponse(connection, 500, null, null);
                 } catch (Exception) {
