@@ -24,9 +24,7 @@ internal sealed class ClientConnection
         nextId++;
         // The NetworkStream is created without ownsSocket, so Close shuts down the stream and the
         // socket separately.
-        NetworkStream networkStream = new NetworkStream(socket);
-
-        ClientStream = networkStream;
+        ClientStream = new NetworkStream(socket);
         clientSocket = socket;
         Handler = handler;
     }
