@@ -62,16 +62,16 @@ internal sealed class PausePolicyManager
         EvaluatePause();
     }
 
-    private Boolean HasInternet(InterfaceData v) {
+    private Boolean HasInternet(InterfaceData provider) {
         if (StringLookup.tg(-1355907631).Equals(IxledorNOWService.GetSettings().internetGuid))
         {
             return true;
         }
-        else if (v == null)
+        else if (provider == null)
         {
             return false;
         }
-        return v.hasInternet;
+        return provider.hasInternet;
     }
 
     private void OnConnectedClientCountChanged(int count) {
@@ -80,20 +80,20 @@ internal sealed class PausePolicyManager
         EvaluatePause();
     }
 
-    internal void SetPausePolicy(Ixledor.Daemon.PausePolicy p) {
-        Log.Debug(StringLookup.tg(-1355914089) + p);
-        this.pausePolicy = p;
+    internal void SetPausePolicy(Ixledor.Daemon.PausePolicy policy) {
+        Log.Debug(StringLookup.tg(-1355914089) + policy);
+        this.pausePolicy = policy;
         EvaluatePause();
     }
 
     private void EvaluatePause() {
         Boolean hasInternet;
-        Boolean driverStatus;
+        Boolean okToPause;
 
         hasInternet = HasInternet(this.providerInterface);
-        driverStatus = (PluginDispatcher.CheckOkToPause() && SettingsApplier.CheckOkToPause());
+        okToPause = (PluginDispatcher.CheckOkToPause() && SettingsApplier.CheckOkToPause());
 
-        if (!driverStatus || pausePolicy == PausePolicy.NEVER)
+        if (!okToPause || pausePolicy == PausePolicy.NEVER)
         {
             if (this.sharingStatus == SharingStatus.Paused)
             {
@@ -102,7 +102,7 @@ internal sealed class PausePolicyManager
                 return;
             }
         }
-        else if (driverStatus)
+        else if (okToPause)
         {
             if (this.pausePolicy == PausePolicy.ONNOINTERNET)
             {
@@ -136,7 +136,7 @@ internal sealed class PausePolicyManager
             }
         }
 
-        if (!driverStatus || pausePolicy == PausePolicy.NEVER)
+        if (!okToPause || pausePolicy == PausePolicy.NEVER)
         {
             Log.Debug(StringLookup.tg(-1355916379));
             CancelPause();
