@@ -33,52 +33,52 @@ internal sealed class LicenseFileWriter
             {
                 try
                 {
-                    ILicensePlugin t;
+                    ILicensePlugin licensePlugin;
 
-                    if ((t = plugin.Instance as ILicensePlugin) != null)
+                    if ((licensePlugin = plugin.Instance as ILicensePlugin) != null)
                     {
-                        foreach (LicenseInformation i in t.GetLicenses())
+                        foreach (LicenseInformation license in licensePlugin.GetLicenses())
                         {
                             string info = string.Empty;
 
-                            if (!string.IsNullOrEmpty(i.author))
+                            if (!string.IsNullOrEmpty(license.author))
                             {
                                 if (!string.IsNullOrEmpty(info))
                                 {
                                     info += StringLookup.tg(-1355916437);
                                 }
 
-                                info += i.author;
+                                info += license.author;
                             }
 
-                            if (!string.IsNullOrEmpty(i.company))
+                            if (!string.IsNullOrEmpty(license.company))
                             {
                                 if (!string.IsNullOrEmpty(info))
                                 {
                                     info += StringLookup.tg(-1355916437);
                                 }
 
-                                info += i.company;
+                                info += license.company;
                             }
 
-                            if (!string.IsNullOrEmpty(i.product))
+                            if (!string.IsNullOrEmpty(license.product))
                             {
                                 if (!string.IsNullOrEmpty(info))
                                 {
                                     info += StringLookup.tg(-1355916437);
                                 }
 
-                                info += i.product;
+                                info += license.product;
                             }
 
-                            if (!string.IsNullOrEmpty(i.licenseName))
+                            if (!string.IsNullOrEmpty(license.licenseName))
                             {
                                 if (!string.IsNullOrEmpty(info))
                                 {
                                     info += StringLookup.tg(-1355916437);
                                 }
 
-                                info += i.licenseName;
+                                info += license.licenseName;
                             }
 
                             if (!string.IsNullOrEmpty(info))
@@ -86,9 +86,9 @@ internal sealed class LicenseFileWriter
                                 info += StringLookup.tg(-1355916654);
                             }
 
-                            info = info + StringLookup.tg(-1355910938) + t.Name + StringLookup.tg(-1355910930);
+                            info = info + StringLookup.tg(-1355910938) + licensePlugin.Name + StringLookup.tg(-1355910930);
 
-                            licenses = licenses + StringLookup.tg(-1355916646) + info + StringLookup.tg(-1355916562) + i.licenseText + StringLookup.tg(-1355916908);
+                            licenses = licenses + StringLookup.tg(-1355916646) + info + StringLookup.tg(-1355916562) + license.licenseText + StringLookup.tg(-1355916908);
                         }
                     }
                 }
@@ -99,27 +99,24 @@ internal sealed class LicenseFileWriter
                 }
             }
         }
-        catch (Exception ex1)
+        catch (Exception)
         {
 
         }
 
-        if (true)
+        try
         {
-            try
-            {
-                String str = File.ReadAllText(GetInstalledLicensePath());
-                str = str.Replace(StringLookup.tg(-1355916887), licenses);
-                str = str.Replace(StringLookup.tg(-1355916862), webSupport);
-                str = str.Replace(StringLookup.tg(-1355916832), ThemeProvider.GetCurrentTheme().NameShort);
-                str = str.Replace(StringLookup.tg(-1355917052), ThemeProvider.GetCurrentTheme().NameShort.ToUpper());
+            String text = File.ReadAllText(GetInstalledLicensePath());
+            text = text.Replace(StringLookup.tg(-1355916887), licenses);
+            text = text.Replace(StringLookup.tg(-1355916862), webSupport);
+            text = text.Replace(StringLookup.tg(-1355916832), ThemeProvider.GetCurrentTheme().NameShort);
+            text = text.Replace(StringLookup.tg(-1355917052), ThemeProvider.GetCurrentTheme().NameShort.ToUpper());
 
-                File.WriteAllText(GetCachedLicensePath(), str);
-            }
-            catch (Exception ex1)
-            {
+            File.WriteAllText(GetCachedLicensePath(), text);
+        }
+        catch (Exception)
+        {
 
-            }
         }
     }
 
