@@ -61,7 +61,7 @@ internal sealed class SettingsPersistence
             }
             else
             {
-                Logger.Debug("No TasksStorage.ttxml in USER or INSTALL directories");
+                Logger.Debug("No IxledorStorage.xml in USER or INSTALL directories");
             }
 
             // The backup copies are tried only when the main files were missing or failed to load.
@@ -93,7 +93,7 @@ internal sealed class SettingsPersistence
                 }
                 else
                 {
-                    Logger.Debug("No TasksStorage.ttxml in USER or INSTALL directories");
+                    Logger.Debug("No IxledorStorage.backup.xml in USER or INSTALL directories");
                 }
             }
 
