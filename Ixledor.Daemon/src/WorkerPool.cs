@@ -55,16 +55,11 @@ internal sealed class WorkerPool
     {
         // Both counting and creation happen under instanceLock, so concurrent first callers get
         // the same instance and every call is counted.
-        SmartLock guard = new SmartLock(StringLookup.tg(-1355936138), instanceLock);
-        try
+        using (new SmartLock(StringLookup.tg(-1355936138), instanceLock))
         {
             if(instance == null)
                 instance = new WorkerPool();
             instance.referenceCount++;
-        }
-        finally
-        {
-            ((IDisposable)guard).Dispose();
         }
 
         return instance;
@@ -75,15 +70,13 @@ internal sealed class WorkerPool
     /// </summary>
     public void Release()
     {
-        SmartLock guard = new SmartLock(StringLookup.tg(-1355936362), instanceLock);
-        try
+        using (new SmartLock(StringLookup.tg(-1355936362), instanceLock))
         {
             // IF THIS IS NOT THE LAST REFERENCE, THEN RETURN
             if((--referenceCount) > 0)
                 return;
 
-            SmartLock queueGuard = new SmartLock(StringLookup.tg(-1355936375), workQueue);
-            try {
+            using (new SmartLock(StringLookup.tg(-1355936375), workQueue)) {
                 released = true;
                 // Wakes any Enqueue waiting on workerIdle, so it sees released and throws instead
                 // of waiting out its full timeout.
@@ -93,17 +86,11 @@ internal sealed class WorkerPool
                    tr.Abort();
                 threads.Clear();
 
-            }finally {
-                ((IDisposable)queueGuard).Dispose();
             }
 
             // Clear the singleton if this is it
             if(this==instance)
                 instance = null;
-        }
-        finally
-        {
-            ((IDisposable)guard).Dispose();
         }
     }
 
@@ -119,8 +106,7 @@ internal sealed class WorkerPool
     /// </example>
     public bool Enqueue(ThreadStart executable)
     {
-        SmartLock guard = new SmartLock(StringLookup.tg(-1355936338), workQueue);
-        try
+        using (new SmartLock(StringLookup.tg(-1355936338), workQueue))
         {
             // Cannot queue if we have been "stopped"
             if(released)
@@ -143,15 +129,10 @@ internal sealed class WorkerPool
                 return true;
             }
         }
-        finally
-        { 
-            ((IDisposable)guard).Dispose();
-        }
         // wait for a thread to finish and VALIDATE that it didn't take our thread (it doesn't
         // work like a Monitor)
         workerIdle.WaitOne(500, false);
-        SmartLock retryGuard = new SmartLock(StringLookup.tg(-1355936285), workQueue);
-        try {
+        using (new SmartLock(StringLookup.tg(-1355936285), workQueue)) {
             if(released)
                 throw new RemotingException(StringLookup.tg(-1355936319));
             if(idleThreadCount > 0)
@@ -168,10 +149,6 @@ internal sealed class WorkerPool
                 workQueue.Enqueue (executable);
                CreateWorkerThread();
             }
-        }
-        finally
-        {
-            ((IDisposable)retryGuard).Dispose();
         }
         return true;
     }
@@ -197,8 +174,7 @@ internal sealed class WorkerPool
         {
             ThreadStart executable = null;
 	        do { 
-                SmartLock guard = new SmartLock(StringLookup.tg(-1355936506), workQueue);
-               try {
+                using (new SmartLock(StringLookup.tg(-1355936506), workQueue)) {
 		        if (workQueue.Count > 0)
 			        executable = (ThreadStart) workQueue.Dequeue();
 		        else 
@@ -227,10 +203,6 @@ internal sealed class WorkerPool
 				        }
 			        }
 		        }
-              }
-              finally
-              {
-                  ((IDisposable)guard).Dispose();
               }
             } while (executable == null);
             try 
