@@ -121,11 +121,10 @@ sealed class FirewallSetup
         try
         {
             Policy policy = new Policy();
-            bool blockAllInbound = policy.BlockAllInboundTraffic;
-            if (blockAllInbound)
+            if (policy.BlockAllInboundTraffic)
             {
                 inboundBlockWasActive = true;
-                string output = string.Empty;
+                string output;
                 Commands.ExecuteCommand(StringLookup.tg(-1355923205), out output);
                 policy.BlockAllInboundTraffic = false;
             }
