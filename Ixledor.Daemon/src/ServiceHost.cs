@@ -497,7 +497,7 @@ internal sealed class ServiceHost : ServiceBase
 
             if (OS.IsAtLeastWin7())
             {
-                String output = String.Empty;
+                String output;
                 Commands.ExecuteCommand("net stop WwanSvc", out output);
                 Commands.ExecuteCommand("rasdial /disconnect", out output);
             }
