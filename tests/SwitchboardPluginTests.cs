@@ -31,7 +31,7 @@ namespace Ixledor.Tests
             Assert.Equal("hub", service.GetRole());
             Assert.Equal(2, service.GetState());
             Assert.True(plugin.PostStartup(null));
-            Thread monitor = (Thread)typeof(InterfacePlugin).GetField("t", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            Thread monitor = (Thread)typeof(InterfacePlugin).GetField("monitorThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
             Assert.True(monitor.IsAlive);
             plugin.OnHasInternet(true);
             Assert.Equal("yes", service.HasInternet);
@@ -76,7 +76,7 @@ namespace Ixledor.Tests
 
             service.Failing = true;
             Thread.Sleep(3500);
-            Thread monitor = (Thread)typeof(InterfacePlugin).GetField("t", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
+            Thread monitor = (Thread)typeof(InterfacePlugin).GetField("monitorThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
             Assert.True(monitor.IsAlive);
             plugin.PreShutdown(null);
             Assert.True(monitor.Join(5000));

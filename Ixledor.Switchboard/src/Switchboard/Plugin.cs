@@ -33,7 +33,7 @@ namespace Ixledor.Switchboard
         protected Boolean shouldStop = false;
 
         protected Boolean monitorRun = false;
-        private Thread t;
+        private Thread monitorThread;
 
         private static readonly ILog log = LogManager.GetLogger(typeof(InterfacePlugin));
 
@@ -397,12 +397,12 @@ namespace Ixledor.Switchboard
                 this.monitorRun = true;
                 // Only one monitor thread may run, so a live one from an earlier startup is
                 // aborted first.
-                if (this.t != null && this.t.IsAlive)
+                if (this.monitorThread != null && this.monitorThread.IsAlive)
                 {
-                    this.t.Abort();
+                    this.monitorThread.Abort();
                 }
 
-                this.t = new Thread(() =>
+                this.monitorThread = new Thread(() =>
                 {
                     int error = 0;
                     // Checks every 3 s. After three non-logged-in readings in a row, about 9 s, it
@@ -439,10 +439,10 @@ namespace Ixledor.Switchboard
                         Thread.Sleep(3000);
                     }
                 });
-                t.Name = "SwitchboardHubMonitor";
+                monitorThread.Name = "SwitchboardHubMonitor";
                 // A background thread does not keep the process alive on exit.
-                t.IsBackground = true;
-                t.Start();
+                monitorThread.IsBackground = true;
+                monitorThread.Start();
             }
 
             return true;
