@@ -404,7 +404,7 @@ namespace Ixledor.Switchboard
 
                 this.monitorThread = new Thread(() =>
                 {
-                    int error = 0;
+                    int notLoggedInCount = 0;
                     // Checks every 3 s. After three non-logged-in readings in a row, about 9 s, it
                     // sets shouldStop. A single good reading resets the count and clears the stop
                     // request.
@@ -424,14 +424,14 @@ namespace Ixledor.Switchboard
                         if (loggedIn)
                         {
                             this.shouldStop = false;
-                            error = 0;
+                            notLoggedInCount = 0;
                         }
                         else
                         {
-                            error++;
+                            notLoggedInCount++;
                         }
 
-                        if (error > 2)
+                        if (notLoggedInCount > 2)
                         {
                             this.shouldStop = true;
                         }
