@@ -99,16 +99,7 @@ namespace Ixledor.Switchboard
         /// </summary>
         void IShareablePlugin.OnHasInternet(Boolean hasInternet)
         {
-            String net = "";
-            if (hasInternet)
-            {
-                net = "yes";
-            }
-            else
-            {
-                net = "no";
-            }
-            proxy.SetHasInternet(net);
+            proxy.SetHasInternet(hasInternet ? "yes" : "no");
         }
 
         /// <summary>
@@ -357,7 +348,7 @@ namespace Ixledor.Switchboard
                 int logoutResult = this.proxy.Logout();
                 this.Host.LogDebug(this, "tearDownConnection: logoutResult = " + logoutResult);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -522,15 +513,13 @@ namespace Ixledor.Switchboard
 
         private PluginSetting[] GetSettings(string role)
         {
-            PluginSetting[] settings = new PluginSetting[0];
-
-            return settings;
+            return new PluginSetting[0];
                
         }
 
         protected PluginSetting GetCurrentSetting(string setting)
         {
-            PluginSetting defaultSetting = this.GetDefaultSetting(this, setting);
+            this.GetDefaultSetting(this, setting);
             return null;
         }
 
