@@ -148,7 +148,7 @@ namespace Ixledor.Tests
 
         public PluggableAdapter[] GetAdapters()
         {
-            PluggableAdapter adapter = new PluggableAdapter { Name = "Test Adapter", GUID = AdapterGuid, Medium = (NetworkInterfaceType)129, shareableInterface = this };
+            PluggableAdapter adapter = new PluggableAdapter { Name = "Test Adapter", GUID = AdapterGuid, Medium = (NetworkInterfaceType)Ixledor.NAT.Interfaces.InterfaceType.Plugin, shareableInterface = this };
             adapter.settings.Add(new PluginSetting { Name = "channel", Value = "6" });
             return new[] { adapter };
         }

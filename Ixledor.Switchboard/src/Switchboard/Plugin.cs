@@ -473,9 +473,7 @@ namespace Ixledor.Switchboard
                     newAdapter.GUID = adapter.Id;
                     newAdapter.Ip = null;
                     newAdapter.Mac = null;
-                    // 129 is a value outside the named NetworkInterfaceType members, used here as
-                    // a custom medium.
-                    newAdapter.Medium = (NetworkInterfaceType)129;
+                    newAdapter.Medium = (NetworkInterfaceType)Ixledor.NAT.Interfaces.InterfaceType.Plugin;
                     // -1 marks the speed as unknown.
                     newAdapter.Speed = -1;
                     newAdapter.hasInternet = false;
