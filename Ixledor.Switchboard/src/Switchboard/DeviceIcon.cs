@@ -32,7 +32,7 @@ namespace Ixledor.Switchboard
 
         private delegate void dummy();
 
-        #region IUIPlugin Members
+        #region IDeviceIconPlugin Members
 
         private IClientPluginHost  myHost;
         
@@ -100,7 +100,7 @@ namespace Ixledor.Switchboard
         /// </summary>
         public List<Tuple<string,Image>> DeviceIcons ()
         {
-            List<Tuple<string,Image>> ret = new List<Tuple<string,Image>>();
+            List<Tuple<string,Image>> icons = new List<Tuple<string,Image>>();
             NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
 
             foreach (NetworkInterface adapter in adapters)
@@ -115,11 +115,11 @@ namespace Ixledor.Switchboard
                     // A new Bitmap is read from the embedded resource for each adapter. If the
                     // resource name changes, the stream is null and the Bitmap constructor throws.
                     Tuple<string,Image> icon = new Tuple<string, Image> (adapter.Id, new Bitmap (executingAssembly.GetManifestResourceStream ("Ixledor.Switchboard.switchboard_device.png")));
-                    ret.Add (icon);
+                    icons.Add (icon);
                 }
             }
 
-            return ret;
+            return icons;
         }
 
         #endregion
