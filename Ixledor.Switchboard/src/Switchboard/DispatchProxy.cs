@@ -15,10 +15,10 @@ namespace Ixledor.Switchboard
         {
             try
             {
-                IDispatchCallsProxy p = Ixledor.Switchboard.Proxy.GetProxyFor<IDispatchCallsProxy>("dispatch");
+                IDispatchCallsProxy proxy = Ixledor.Switchboard.Proxy.GetProxyFor<IDispatchCallsProxy>("dispatch");
                 // Any failure, such as no proxy or no service listening, is swallowed and treated
                 // as not active.
-                if (p.IsDispatchingClient() || p.IsDispatchingLocal())
+                if (proxy.IsDispatchingClient() || proxy.IsDispatchingLocal())
                 {
                     return true;
                 }
