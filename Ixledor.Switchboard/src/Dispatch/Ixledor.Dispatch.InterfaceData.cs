@@ -28,26 +28,26 @@ namespace Ixledor.Dispatch
         /// Copies each base field by hand into a new derived instance. A field added to
         /// InterfaceData must be added here too, or it is silently dropped.
         /// </summary>
-        public static DispatchInterfaceData FromBase (InterfaceData id)
+        public static DispatchInterfaceData FromBase (InterfaceData source)
         {
-            DispatchInterfaceData dispatchId = new DispatchInterfaceData();
+            DispatchInterfaceData copy = new DispatchInterfaceData();
 
-            dispatchId.Name = id.Name;
-            dispatchId.Guid = id.Guid;
-            dispatchId.Index = id.Index;
-            dispatchId.Mac = id.Mac;
-            dispatchId.GwMac = id.GwMac;
-            dispatchId.Ip = id.Ip;
-            dispatchId.IpMask = id.IpMask;
-            dispatchId.Type = id.Type;
-            dispatchId.Speed = id.Speed;
-            dispatchId.hasInternet = id.hasInternet;
-            dispatchId.State = id.State;
+            copy.Name = source.Name;
+            copy.Guid = source.Guid;
+            copy.Index = source.Index;
+            copy.Mac = source.Mac;
+            copy.GwMac = source.GwMac;
+            copy.Ip = source.Ip;
+            copy.IpMask = source.IpMask;
+            copy.Type = source.Type;
+            copy.Speed = source.Speed;
+            copy.hasInternet = source.hasInternet;
+            copy.State = source.State;
             // ExtraData is copied by reference, so the new instance shares that object with the
             // source.
-            dispatchId.ExtraData = id.ExtraData;
+            copy.ExtraData = source.ExtraData;
 
-            return dispatchId;
+            return copy;
         }
     }
 
