@@ -287,7 +287,7 @@ namespace Ixledor.Daemon {
                     {
                         // The adapter that Windows would use to reach the probe address is treated
                         // as the internet connection.
-                        string guid = Ixledor.Library.Network.Adapter.Information.GetBestIntefaceGuidForRoute(RouteProbeAddress);
+                        string guid = Ixledor.Library.Network.Adapter.Information.GetBestInterfaceGuidForRoute(RouteProbeAddress);
                         if (guid == null)
                         {
                             setProviderInterface(null);

@@ -18,7 +18,7 @@ namespace Ixledor.Library.Network.Adapter
         /// The adapter holding the source address the OS picks for ipAddress; connecting a UDP
         /// socket picks it without sending anything.
         /// </summary>
-        public static string GetBestIntefaceGuidForRoute(string ipAddress)
+        public static string GetBestInterfaceGuidForRoute(string ipAddress)
         {
             try
             {
