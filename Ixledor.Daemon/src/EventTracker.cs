@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 
 /// <summary>
-/// Queues telemetry events; the telemetry worker (TelemetryService) sends them to the analytics reporter.
+/// Queues telemetry events; TelemetryService sends them to the analytics reporter.
 /// </summary>
 internal static class EventTracker
 {

@@ -512,7 +512,6 @@ namespace Ixledor.Switchboard
         private PluginSetting[] GetSettings(string role)
         {
             return new PluginSetting[0];
-               
         }
 
         protected PluginSetting GetCurrentSetting(string setting)
